@@ -180,7 +180,7 @@ namespace DSP_Speed_and_Consumption_Tweaks.Integration
                             try
                             {
                                 Binding binding = new Binding(d);
-                                if (d.Kind == SettingDescriptor.ControlKind.Number)
+                                if (d.Kind == SettingDescriptor.ControlKind.Slider)
                                 {
                                     // A range control needs both editor bounds; if either is
                                     // missing, the plain float control is used. Bounds convert

@@ -86,7 +86,7 @@ namespace DSP_Speed_and_Consumption_Tweaks.Integration
                     y += 40f + HeaderGap;
                 }
 
-                if (d.Kind == SettingDescriptor.ControlKind.Numeric)
+                if (d.Kind == SettingDescriptor.ControlKind.Slider)
                     y = BuildNumeric(parent, d, y);
                 else
                 {
@@ -111,7 +111,7 @@ namespace DSP_Speed_and_Consumption_Tweaks.Integration
                     y += 40f + HeaderGap;
                 }
 
-                if (d.Kind == SettingDescriptor.ControlKind.Numeric)
+                if (d.Kind == SettingDescriptor.ControlKind.Slider)
                 {
                     y = BuildNumeric(parent, d, y);
                     continue;

@@ -173,10 +173,10 @@ internal static class StationEtaPatches
         // conversion to universe coordinates, so the distance is measured between points just off
         // the pads.
         sourceLocal += sourceLocal.normalized * 25f;
-        StationComponent.lpos2upos_out(ref sourceAstro.uPos, ref sourceAstro.uRot, ref sourceLocal, ref sourceUPos);
+        StationComponent.lpos2upos_out(ref sourceAstro.uPos, ref sourceAstro.uRot, ref sourceLocal, out sourceUPos);
         Vector3 targetLocal = targetStation.shipDockPos;
         targetLocal += targetLocal.normalized * 25f;
-        StationComponent.lpos2upos_out(ref targetAstro.uPos, ref targetAstro.uRot, ref targetLocal, ref targetUPos);
+        StationComponent.lpos2upos_out(ref targetAstro.uPos, ref targetAstro.uRot, ref targetLocal, out targetUPos);
         double distance = (sourceUPos - targetUPos).magnitude;
         var vp = new VesselProfile(shipSailSpeed, shipWarpSpeed);
         float sailFactor = vp.Num8;
@@ -375,10 +375,10 @@ internal static class StationEtaPatches
         AstroData targetAstro = astroPoses[targetStation.planetId];
         Vector3 sourceLocal = station.shipDiskPos[shipIndex];
         sourceLocal += sourceLocal.normalized * 25f;
-        StationComponent.lpos2upos_out(ref sourceAstro.uPos, ref sourceAstro.uRot, ref sourceLocal, ref sourceUPos);
+        StationComponent.lpos2upos_out(ref sourceAstro.uPos, ref sourceAstro.uRot, ref sourceLocal, out sourceUPos);
         Vector3 targetLocal = targetStation.shipDockPos;
         targetLocal += targetLocal.normalized * 25f;
-        StationComponent.lpos2upos_out(ref targetAstro.uPos, ref targetAstro.uRot, ref targetLocal, ref targetUPos);
+        StationComponent.lpos2upos_out(ref targetAstro.uPos, ref targetAstro.uRot, ref targetLocal, out targetUPos);
         // tripDistance is the full pad-to-pad distance, and it is used below only to cap the warp
         // speed.
         double tripDistance = (sourceUPos - targetUPos).magnitude;
@@ -692,7 +692,7 @@ internal static class StationRemotePatches
 
     [HarmonyPrefix]
     [HarmonyWrapSafe]
-    internal static bool Prefix_InternalTickRemote(StationComponent __instance, PlanetFactory factory, int timeGene, float shipSailSpeed, float shipWarpSpeed, int shipCarries, StationComponent[] gStationPool, AstroData[] astroPoses, ref VectorLF3 relativePos, ref Quaternion relativeRot, bool starmap, int[] consumeRegister, ref bool __runOriginal)
+    internal static bool Prefix_InternalTickRemote(StationComponent __instance, PlanetFactory factory, int timeGene, float shipSailSpeed, float shipWarpSpeed, int shipCarries, StationComponent[] gStationPool, AstroData[] astroPoses, ref VectorLF3 relativePos, ref Quaternion relativeRot, bool starmap, int[] consumeRegister, bool __runOriginal)
     {
         if (Interlocked.Increment(ref _calls) == 1)
         {
