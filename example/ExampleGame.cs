@@ -6,7 +6,7 @@ using System.Text;
 namespace Example
 {
     /// <summary>A small running game.</summary>
-    public sealed class ExampleGame
+    public sealed partial class ExampleGame
     {
         public GameData Data { get; private set; }
 
