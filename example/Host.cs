@@ -24,6 +24,7 @@ namespace Example
             var gameObject = new GameObject("BepInEx_Manager");
             var host = new Host { Plugin = gameObject.AddComponent<DSP_Speed_and_Consumption_Tweaks_Plugin>() };
             host.Plugin.Start();
+            ExampleSettingsPanels.RaiseUxAssistUi();
             return host;
         }
 

@@ -13,11 +13,15 @@ namespace Example
         public static int Main(string[] args)
         {
             var host = Host.Load(Path.Combine(Directory.GetCurrentDirectory(), "example-run"));
+            Console.Write(ExampleSettingsPanels.Listing());
             var game = ExampleGame.NewGame();
-            for (int frame = 0; frame < 600; frame++)
+            // 80 game seconds (60 ticks a second): long enough for the drones' round trips (~44 s over
+            // 100 m) and the vessel's interstellar round trip (~71 s).
+            for (int frame = 0; frame < 4800; frame++)
             {
                 game.Tick();
                 host.Frame();
+                game.UseOptionsPage(frame);
             }
             host.Destroy();
             Console.WriteLine(game.Summary());

@@ -531,6 +531,21 @@ namespace DSP_Speed_and_Consumption_Tweaks
                 Log.LogError(e.ToString());
             }
 
+            try
+            {
+                Log.LogInfo("+--------------------------------+");
+                Log.LogInfo("| Patching OptionWindowPatches   |");
+                Log.LogInfo("+--------------------------------+");
+                harmony.PatchAll(typeof(Patches.OptionWindowPatches));
+            }
+            catch (System.Exception e)
+            {
+                Log.LogError("+--------------------------------------+");
+                Log.LogError("| Patching OptionWindowPatches Error   |");
+                Log.LogError("+--------------------------------------+");
+                Log.LogError(e.ToString());
+            }
+
             // Writes one line describing the vessel build variant into the BepInEx log at startup.
             Log.LogInfo(VesselBuildVariant.StartupLine());
 

@@ -115,6 +115,8 @@ namespace DSP_Speed_and_Consumption_Tweaks.Runtime
         public static double DroneTravelSpeedMultiplier => Volatile.Read(ref _droneTravelSpeedMultiplier);
         public static double ShipCruiseSpeedMultiplier => Volatile.Read(ref _shipCruiseSpeedMultiplier);
         public static double ShipWarpSpeedMultiplier => Volatile.Read(ref _shipWarpSpeedMultiplier);
+        /// <summary>The configured approach speed in m/s (approchSpeed); VesselProfile derives the approach from it.</summary>
+        public static double ShipApproachSpeed => Volatile.Read(ref _shipApproachSpeed);
 
         public static double DroneTaxiRate => Volatile.Read(ref _droneTaxiRate);
         public static double DroneEnergyPerMeter => Volatile.Read(ref _droneEnergyPerMeter);

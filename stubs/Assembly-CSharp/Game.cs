@@ -16,10 +16,15 @@ public static class GameMain
 {
     public static GameData data;
     public static long gameTick;
+    /// <summary>The sandbox tools are on (a sandbox game): vessels warp without warpers.</summary>
+    public static bool sandboxToolsEnabled;
 
     public static GameHistoryData history => data?.history;
 
     public static Player mainPlayer => data?.mainPlayer;
+
+    /// <summary>The star of the system the player is in; null between stars.</summary>
+    public static StarData localStar;
 }
 
 public class GameData
@@ -63,7 +68,7 @@ public struct TechState
 }
 
 /// <summary>What the player has researched, and the logistics speeds that follow from it.</summary>
-public class GameHistoryData
+public partial class GameHistoryData
 {
     public Dictionary<int, TechState> techStates = new Dictionary<int, TechState>();
     public float logisticDroneSpeed;
@@ -102,7 +107,7 @@ public class Player
 }
 
 /// <summary>The player's mecha: its movement speeds and energy costs.</summary>
-public class Mecha
+public partial class Mecha
 {
     public float walkSpeed;
     public float jumpSpeed;
@@ -183,10 +188,6 @@ public class PrefabDesc
         fleetMaxMovementSpeed = fleetSpeed;
         fleetMaxMovementAcceleration = fleetAcceleration;
     }
-}
-
-public class DFRelayComponent
-{
 }
 
 public class TechProto
