@@ -150,7 +150,7 @@ namespace Example
                 s.AppendLine($"remote: no vessel left in {Ticks} ticks");
                 return s.ToString();
             }
-            s.AppendLine($"remote: vessel left at tick {DispatchTick} with {ShipCarries} of item {ItemId} (energy {DispatchEnergy:N0} J, warpers used {ConsumeRegister[1210]}, max warp state {MaxWarpState:0.##})");
+            s.AppendLine($"remote: vessel left at tick {DispatchTick} with {ShipCarries} of item {ItemId} (energy charged {DispatchEnergy:N0} J); it reached warp state {MaxWarpState:0.##}, {ConsumeRegister[1210]} warpers used out and back");
             var flown = FarDockTick < 0 ? "not yet" : (FarDockTick - DispatchTick).ToString();
             s.AppendLine($"remote: far dock after {flown} frames, CalcRemoteSingleTripTime {EstimatedFrames}; CalcArrivalRemainingTime in flight {string.Join(", ", Remaining)}");
             var back = BackIdleTick < 0 ? $"not yet back after {Ticks} ticks" : $"idle at home again at tick {BackIdleTick}";

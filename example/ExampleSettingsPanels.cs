@@ -47,7 +47,7 @@ namespace Example
                     var panel = tab.GetChild(p);
                     if (panel.childCount == 0 || panel.GetComponent<Button>() != null) continue;
                     int rows = panel.GetComponentsInChildren<Slider>(true).Length + panel.GetComponentsInChildren<Toggle>(true).Length;
-                    s.AppendLine($"    {panel.name}: {rows} rows" + (panel.gameObject.activeSelf ? " (shown)" : ""));
+                    s.AppendLine($"    {panel.name}: rows {rows}" + (panel.gameObject.activeSelf ? " (shown)" : ""));
                 }
             }
             return s.ToString();
