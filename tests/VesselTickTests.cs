@@ -1,0 +1,128 @@
+/*
+ * The vessel takeover: a round trip between two star systems through the patched
+ * InternalTickRemote (the example's remote game), the dispatch rules, and the trip estimate
+ * against the simulated flight.
+ */
+using System;
+using DSP_Speed_and_Consumption_Tweaks;
+using DSP_Speed_and_Consumption_Tweaks.Runtime;
+using Example;
+using Xunit;
+
+namespace Tests
+{
+    [Collection("plugin")]
+    public class VesselTickTests
+    {
+        private readonly PluginFixture _fixture;
+
+        public VesselTickTests(PluginFixture fixture) { _fixture = fixture; }
+
+        private static ExampleRemote NewRemote()
+        {
+            var data = new GameData();
+            data.history.SetForNewGame();
+            return ExampleRemote.Create(data);
+        }
+
+        [Fact]
+        public void RoundTrip_DeliversWarpsAndComesBackIdle()
+        {
+            Assert.True(VesselTakeoverGuard.Ready);
+            var remote = NewRemote();
+            while (remote.BackIdleTick < 0 && remote.Ticks < 20000) remote.Tick();
+
+            Assert.True(remote.BackIdleTick > 0, "the vessel did not come back");
+            Assert.Equal(ExampleRemote.ShipCarries, remote.Far.storage[0].count);
+            Assert.Equal(0, remote.Far.storage[0].remoteOrder);
+            Assert.Equal((1, 0), (remote.Home.idleShipCount, remote.Home.workShipCount));
+            Assert.Equal(1f, remote.MaxWarpState);
+            // One warper from home for the way out, one from the far station for the way back.
+            Assert.Equal((1, 0, 2), (remote.Home.warperCount, remote.Far.warperCount, remote.ConsumeRegister[1210]));
+            var distance = (remote.AstroPoses[101].uPos - remote.AstroPoses[201].uPos).magnitude;
+            var expected = (long)(TweakRuntime.ShipEnergyTakeOff + distance * TweakRuntime.ShipEnergyPerMeter
+                + remote.Data.history.logisticShipSailSpeed * TweakRuntime.ShipEnergyForMaxSpeed + TweakRuntime.ShipEnergyPerWarp);
+            Assert.Equal(expected, remote.DispatchEnergy);
+            // The trip estimate comes within a fifth of the flight, and the arrival estimate falls
+            // as the vessel flies.
+            var flown = remote.FarDockTick - remote.DispatchTick;
+            Assert.True(Math.Abs(remote.EstimatedFrames - flown) <= flown * 0.2, $"estimate {remote.EstimatedFrames}, flown {flown}");
+            Assert.True(remote.Remaining.Count >= 5);
+            for (int i = 1; i < remote.Remaining.Count; i++) Assert.True(remote.Remaining[i] < remote.Remaining[i - 1]);
+        }
+
+        [Theory]
+        [InlineData("no idle vessel")]
+        [InlineData("too little energy")]
+        [InlineData("too little stock")]
+        [InlineData("no pair")]
+        public void Dispatch_WithoutWhatItNeeds_SendsNoVessel(string lack)
+        {
+            var remote = NewRemote();
+            var home = remote.Home;
+            switch (lack)
+            {
+                case "no idle vessel": home.idleShipCount = 0; break;
+                case "too little energy": home.energy = 100_000_000L; home.energyPerTick = 0; break;
+                case "too little stock": home.storage[0].count = ExampleRemote.ShipCarries - 1; break;
+                case "no pair": home.remotePairOffsets = new int[7]; break;
+            }
+            var stock = home.storage[0].count;
+            for (int i = 0; i < 10; i++) remote.Tick();
+
+            Assert.Equal(0, home.workShipCount);
+            Assert.Equal(stock, home.storage[0].count);
+            Assert.Equal(0, remote.Far.storage[0].remoteOrder);
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void Dispatch_TakesAWarperOnlyForALongTrip(bool longTrip)
+        {
+            var remote = NewRemote();
+            if (!longTrip) remote.Home.warpEnableDist = 1e9;
+            remote.Tick();
+
+            Assert.Equal(1, remote.Home.workShipCount);
+            Assert.Equal(longTrip ? 1 : 0, remote.Home.workShipDatas[0].warperCnt);
+            Assert.Equal(longTrip ? 1 : 2, remote.Home.warperCount);
+            Assert.Equal(longTrip ? 1 : 0, remote.ConsumeRegister[1210]);
+            // The warp's energy comes only with the warp.
+            var distance = (remote.AstroPoses[101].uPos - remote.AstroPoses[201].uPos).magnitude;
+            var expected = (long)(TweakRuntime.ShipEnergyTakeOff + distance * TweakRuntime.ShipEnergyPerMeter
+                + remote.Data.history.logisticShipSailSpeed * TweakRuntime.ShipEnergyForMaxSpeed + (longTrip ? TweakRuntime.ShipEnergyPerWarp : 0.0));
+            Assert.Equal(expected, remote.DispatchEnergy);
+        }
+
+        /// <summary>Other profiles than the round trip's: a faster approach with timed pad legs, and a faster vessel that may not warp.</summary>
+        [Theory]
+        [InlineData(400f, 1000.0, 2.0, 1e3)]
+        [InlineData(1600f, 400.0, 0.0, 1e9)]
+        public void TripEstimate_IsWithinAFifthOfTheSimulatedTrip(float sailSpeed, double approach, double padSeconds, double warpEnableDist)
+        {
+            var approachEntry = DSP_Config.Logistic_SHIP_CONFIG.approchSpeed;
+            var pad = DSP_Config.Logistic_SHIP_CONFIG.ShipPadLegSeconds;
+            var farPad = DSP_Config.Logistic_SHIP_CONFIG.ShipFarPadLegSeconds;
+            var saved = (approachEntry.Value, pad.Value, farPad.Value);
+            try
+            {
+                (approachEntry.Value, pad.Value, farPad.Value) = (approach, padSeconds, padSeconds);
+                for (int i = 0; i < 5; i++) _fixture.Host.Frame();
+                var remote = NewRemote();
+                remote.Data.history.logisticShipSailSpeed = sailSpeed;
+                remote.Home.warpEnableDist = warpEnableDist;
+                while (remote.FarDockTick < 0 && remote.Ticks < 20000) remote.Tick();
+
+                var flown = remote.FarDockTick - remote.DispatchTick;
+                Assert.True(remote.FarDockTick > 0, "the vessel did not reach the far dock");
+                Assert.True(Math.Abs(remote.EstimatedFrames - flown) <= flown * 0.2, $"estimate {remote.EstimatedFrames}, flown {flown}");
+            }
+            finally
+            {
+                (approachEntry.Value, pad.Value, farPad.Value) = saved;
+                for (int i = 0; i < 5; i++) _fixture.Host.Frame();
+            }
+        }
+    }
+}
