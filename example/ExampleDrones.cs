@@ -2,9 +2,9 @@
  * The example's drone logistics: one planet (radius 200) with two logistics stations whose docks
  * stand an arc of 100 m apart. Station 1 supplies iron ore that station 2 demands, and station 2
  * supplies copper ore that station 1 demands. Only station 1 has drones: each flies iron out and
- * brings copper back while station 1 still demands it. Each game tick calls both stations' InternalTickLocal with the game's arguments, as the
- * planet's factory does, and counts the dispatches (each one takes energy from its station) and the
- * items delivered.
+ * brings copper back while station 1 still demands it. Each game tick calls both stations'
+ * InternalTickLocal with the game's arguments, as the planet's factory does, and counts the
+ * dispatches (each one takes energy from its station) and the items delivered.
  */
 using System;
 using System.Text;
@@ -41,7 +41,9 @@ namespace Example
         public PlanetFactory Factory;
         /// <summary>The planet's station pool: index 0 unused, then stations 1 and 2.</summary>
         public StationComponent[] Pool = new StationComponent[3];
+        /// <summary>Station 1, which supplies iron (store 0) and demands copper (store 1).</summary>
         public StationComponent Iron => Pool[1];
+        /// <summary>Station 2, which demands iron (store 0) and supplies copper (store 1).</summary>
         public StationComponent Copper => Pool[2];
         /// <summary>Dispatches seen (a tick in which a station's energy dropped) and game ticks run.</summary>
         public int Dispatches, Ticks;
