@@ -161,6 +161,8 @@ public class StationComponent
     public SupplyDemandPair[] localPairs = new SupplyDemandPair[0];
     public int localPairCount;
     public int localPairProcess;
+    /// <summary>The station's own counter that stamps each dispatched drone's gene.</summary>
+    private int _tmp_iter_local;
 
     public int idleShipCount;
     public int workShipCount;
