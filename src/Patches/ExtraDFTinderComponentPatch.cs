@@ -9,6 +9,7 @@ namespace DSP_Speed_and_Consumption_Tweaks.Patches
 {
     public static class ExtraDFTinderComponentPatch
     {
+        /// <summary>Scales the speed of one flight step of the seed.</summary>
         [HarmonyPatch(typeof(DFTinderComponent), "TinderSailLogic")]
         [HarmonyPrefix]
         public static void Prefix_TinderSailLogic(ref float speed)
