@@ -66,7 +66,7 @@ namespace DSP_Speed_and_Consumption_Tweaks.Runtime
         }
 
         // ---- DSP SplitInc (vanilla)
-        private static int SplitInc(ref int n, ref int m, int p)
+        internal static int SplitInc(ref int n, ref int m, int p)
         {
             // Splits the proliferator points m spread over n items and returns the share taken
             // with p items, leaving n and m as what stays behind; n == 0 returns 0 before the

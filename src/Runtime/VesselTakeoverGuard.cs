@@ -90,17 +90,7 @@ namespace DSP_Speed_and_Consumption_Tweaks.Runtime
         /// go first to the items that stay. E.g. n 10, m 25, p 4 takes 8 and leaves 6 items with
         /// 17. The station is the one the items leave.
         /// </summary>
-        public static int SplitInc(StationComponent station, ref int n, ref int m, int p)
-        {
-            if (n == 0) return 0;
-            int share = m / n;
-            int rest = m - share * n;
-            n -= p;
-            rest -= n;
-            share = rest > 0 ? share * p + rest : share * p;
-            m -= share;
-            return share;
-        }
+        public static int SplitInc(StationComponent station, ref int n, ref int m, int p) => DroneTick.SplitInc(ref n, ref m, p);
 
         /// <summary>
         /// Locks store slot index of the station at priority bucket for PriorityLockTicks ticks:

@@ -20,8 +20,6 @@ namespace UnityEngine.Events
 
         public void AddListener(UnityAction call) => _listeners.Add(call);
 
-        public void RemoveAllListeners() => _listeners.Clear();
-
         public void Invoke()
         {
             foreach (var l in _listeners.ToArray()) l();
@@ -33,10 +31,6 @@ namespace UnityEngine.Events
         private readonly List<UnityAction<T0>> _listeners = new List<UnityAction<T0>>();
 
         public void AddListener(UnityAction<T0> call) => _listeners.Add(call);
-
-        public void RemoveListener(UnityAction<T0> call) => _listeners.Remove(call);
-
-        public void RemoveAllListeners() => _listeners.Clear();
 
         public void Invoke(T0 arg0)
         {
@@ -90,7 +84,6 @@ namespace UnityEngine.UI
         public Color normalColor;
         public Color highlightedColor;
         public Color pressedColor;
-        public Color disabledColor;
     }
 
     public class Selectable : MonoBehaviour
@@ -100,7 +93,6 @@ namespace UnityEngine.UI
         public Graphic targetGraphic;
         public Transition transition = Transition.ColorTint;
         public ColorBlock colors;
-        public bool interactable = true;
     }
 
     public class Button : Selectable
@@ -184,7 +176,6 @@ namespace UnityEngine.UI
         public SubmitEvent onEndEdit = new SubmitEvent();
         public OnChangeEvent onValueChanged = new OnChangeEvent();
         public Text textComponent;
-        public Graphic placeholder;
         public ContentType contentType;
         public LineType lineType;
         public int characterLimit;

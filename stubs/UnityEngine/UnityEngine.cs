@@ -38,11 +38,6 @@ namespace UnityEngine
             Attach(new RectTransform());
         }
 
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (var t in components) if (!typeof(Transform).IsAssignableFrom(t)) AddComponent(t);
-        }
-
         public Transform transform => (Transform)_components[0];
 
         public bool activeSelf => _active;
@@ -125,7 +120,6 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        public bool enabled = true;
     }
 
     /// <summary>A script component; the host calls its Awake, Start, Update and OnDestroy.</summary>
@@ -138,9 +132,6 @@ namespace UnityEngine
     {
         private Transform _parent;
         private readonly List<Transform> _children = new List<Transform>();
-
-        public Vector3 localPosition;
-        public Vector3 localScale = Vector3.one;
 
         public Transform parent
         {
@@ -201,7 +192,6 @@ namespace UnityEngine
         public static float Sqrt(float f) => (float)Math.Sqrt(f);
         public static float Max(float a, float b) => a > b ? a : b;
         public static int Max(int a, int b) => a > b ? a : b;
-        public static float Min(float a, float b) => a < b ? a : b;
         public static float Pow(float f, float p) => (float)Math.Pow(f, p);
         public static int FloorToInt(float f) => (int)Math.Floor(f);
         public static int CeilToInt(float f) => (int)Math.Ceiling(f);
@@ -338,8 +328,6 @@ namespace UnityEngine
             float s2 = (float)Math.Sqrt(1f + m22 - m00 - m11) * 2f;
             return new Quaternion((m02 + m20) / s2, (m12 + m21) / s2, 0.25f * s2, (m10 - m01) / s2);
         }
-
-        public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
     }
 
     public struct Color
@@ -386,8 +374,6 @@ namespace UnityEngine
         }
 
         public void SetPixel(int x, int y, Color color) => _pixels[y * width + x] = color;
-
-        public Color GetPixel(int x, int y) => _pixels[y * width + x];
 
         public void Apply() { }
     }
