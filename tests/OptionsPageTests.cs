@@ -1,8 +1,8 @@
 /*
  * The plug-in's page in the game's Option Window: made when the window is created (the patched
- * UIOptionWindow._OnCreate), built from the settings registry and shown by its tab; a slider move
- * or a typed value changes the setting (source options) and its derived figure; typed text that is
- * not a finite number is rejected and the field restored.
+ * UIOptionWindow._OnCreate), built from the settings registry, shown by its tab and hidden by a stock
+ * tab; a slider move or a typed value changes the setting (source options) and its derived figure;
+ * typed text that is not a finite number is rejected and the field restored.
  */
 using System.Globalization;
 using System.Linq;
@@ -54,6 +54,10 @@ namespace Tests
 
             ExampleGame.OptionsTab.onClick.Invoke();
             Assert.True(page.gameObject.activeSelf);
+
+            // A stock tab (the first on the tab-line) hides the page again.
+            ExampleGame.OptionWindow.transform.Find("tab-line").GetChild(0).GetComponent<Button>().onClick.Invoke();
+            Assert.False(page.gameObject.activeSelf);
         }
 
         [Theory]

@@ -3,7 +3,8 @@
  * adopts the stock theme from the window's "details", adds a tab button to the window's "tab-line"
  * and a hidden page under "details" holding a scroll view, fills the scroll content through
  * SctOptionsPage.Build and sizes it to Build's height, and shows the page when the button is
- * clicked. Update keeps the page's controls current through SctOptionsPage.SyncControls.
+ * clicked and hides it when a stock tab is clicked. Update keeps the page's controls current through
+ * SctOptionsPage.SyncControls.
  */
 using System;
 using System.Globalization;
@@ -64,6 +65,9 @@ namespace DSP_Speed_and_Consumption_Tweaks.Patches
 
                 // The page stays hidden behind the stock pages until its tab is clicked.
                 page.gameObject.SetActive(false);
+                // The stock tabs already on the line hide it again, so it does not stay over their pages.
+                foreach (var stockTab in tabLine.GetComponentsInChildren<UnityEngine.UI.Button>(true))
+                    stockTab.onClick.AddListener(() => page.gameObject.SetActive(false));
                 UiFactory.Button(tabLine, SettingsRegistry.TitleLabel, tabLine.childCount * TabStep, 0f, TabWidth, TabHeight,
                     () => page.gameObject.SetActive(true));
 
