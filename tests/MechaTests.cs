@@ -113,6 +113,10 @@ namespace Tests
                 setting.Value = 3.0;
                 sail.GameTick(3);
                 Assert.Equal(1000.0, sail.uVelocity.x, 9);
+                // Above a lowered cap the step brakes to it; that braking is not scaled (not 1000 − 3 × 400).
+                mecha.maxSailSpeed = 600f;
+                sail.GameTick(4);
+                Assert.Equal(600.0, sail.uVelocity.x, 9);
             }, (setting, 3.0));
         }
 

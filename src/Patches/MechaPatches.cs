@@ -26,7 +26,6 @@ namespace DSP_Speed_and_Consumption_Tweaks.Patches
         /// The save holds the stats with the game's own tech additions in them, so they are
         /// rebuilt from their bases rather than scaled.
         /// </summary>
-        /// <summary>A load: as for a new game, from the costs the game has just reset.</summary>
         [HarmonyPatch(typeof(Mecha), "Import")]
         [HarmonyPostfix]
         public static void Postfix_Mecha_Import(Mecha __instance)
@@ -41,7 +40,6 @@ namespace DSP_Speed_and_Consumption_Tweaks.Patches
         /// multipliers. For example, with a cruise max-speed multiplier of 2 and the sail tech
         /// unlocked, the game's 1000 + 1000 = 2000 becomes 1000 × 2 + 1000 × 2 = 4000.
         /// </summary>
-        /// <summary>A tech unlock added to a speed: the rebuild replaces that addition with the scaled one.</summary>
         [HarmonyPatch(typeof(GameHistoryData), "UnlockTechFunction")]
         [HarmonyPostfix]
         public static void Postfix_GameHistoryData_UnlockTechFunction()
@@ -53,7 +51,6 @@ namespace DSP_Speed_and_Consumption_Tweaks.Patches
         /// The step sets the velocity afresh each tick, so scaling it after the step never
         /// compounds. For example, a multiplier of 2 turns 20 m/s into 40 m/s.
         /// </summary>
-        /// <summary>The flight step sets the velocity afresh each tick, so scaling it never compounds.</summary>
         [HarmonyPatch(typeof(PlayerMove_Fly), "GameTick")]
         [HarmonyPostfix]
         public static void Postfix_PlayerMove_Fly_GameTick(PlayerMove_Fly __instance)
@@ -61,8 +58,7 @@ namespace DSP_Speed_and_Consumption_Tweaks.Patches
             __instance.velocity *= TweakRuntime.FlightSpeedMultiplier;
         }
 
-        /// <summary>Keeps the velocity from before the step, so the postfix can scale what the step added.</summary>
-        /// <summary>Keeps the velocity before the sail step, for the postfix to scale what it added.</summary>
+        /// <summary>Keeps the velocity from before the step, so the postfix can scale the speed the step added.</summary>
         [HarmonyPatch(typeof(PlayerMove_Sail), "GameTick")]
         [HarmonyPrefix]
         public static void Prefix_PlayerMove_Sail_GameTick(PlayerMove_Sail __instance, out VectorLF3 __state)
@@ -71,25 +67,21 @@ namespace DSP_Speed_and_Consumption_Tweaks.Patches
         }
 
         /// <summary>
-        /// Scales the change of velocity the step made, then caps the speed at the mecha's max sail
-        /// speed again. For example, at a multiplier of 3 a step from rest that gains 1 m/s gains
-        /// 3 m/s, and at 999 m/s with a max of 1000 it stops at 1000.
-        /// </summary>
-        /// <summary>
-        /// Scales the speed the step added and caps it at the max sail speed again: a gain of 1 m/s
-        /// with a multiplier of 2 becomes 2 m/s.
+        /// Scales the speed the step added, along the step's new direction, then caps the speed at
+        /// the mecha's max sail speed again; a step that brakes or only turns is left as it made it.
+        /// For example, at a multiplier of 3 a step from rest that gains 1 m/s gains 3 m/s, at 999 m/s
+        /// with a max of 1000 it stops at 1000, and at 2000 m/s above a max of 1440 it stays at 1440.
         /// </summary>
         [HarmonyPatch(typeof(PlayerMove_Sail), "GameTick")]
         [HarmonyPostfix]
         public static void Postfix_PlayerMove_Sail_GameTick(PlayerMove_Sail __instance, VectorLF3 __state)
         {
-            var velocity = __state + (__instance.uVelocity - __state) * TweakRuntime.CruiseAccelerationRateMultiplier;
-            double max = __instance.mecha.maxSailSpeed;
-            if (velocity.magnitude > max)
+            double speed = __instance.uVelocity.magnitude, before = __state.magnitude;
+            if (speed > before)
             {
-                velocity = velocity.normalized * max;
+                speed = System.Math.Min(before + (speed - before) * TweakRuntime.CruiseAccelerationRateMultiplier, __instance.mecha.maxSailSpeed);
+                __instance.uVelocity = __instance.uVelocity.normalized * speed;
             }
-            __instance.uVelocity = velocity;
         }
 
         /// <summary>
@@ -98,7 +90,6 @@ namespace DSP_Speed_and_Consumption_Tweaks.Patches
         /// why they apply on the next load. For example, a take-off multiplier of 0.5 gives
         /// 100000 × 0.5 = 50000 J.
         /// </summary>
-        /// <summary>Multiplies the two flight costs the game has just set by their settings.</summary>
         private static void ScaleFlightEnergy(Mecha mecha)
         {
             mecha.flyTakeoffEnergy *= DSP_Config.Mecha_LAND_CONFIG.FlightTakeoffEnergyCostMultiplier.Value;
