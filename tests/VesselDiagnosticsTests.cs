@@ -2,13 +2,15 @@
  * The vessel diagnostics Awake and Start run: the build line and the two attribution scans in the
  * load's log, the attribution verdict with this plug-in's prefix missing and with a second
  * Harmony id on the same method, and the load sanitizer on a broken and on a sound station read
- * back through the patched StationComponent.Import.
+ * back through the patched StationComponent.Import, where a sound station saved mid-flight flies
+ * its vessel on as the unsaved one does.
  */
 using System.IO;
 using System.Linq;
 using DSP_Speed_and_Consumption_Tweaks;
 using DSP_Speed_and_Consumption_Tweaks.Patches;
 using DSP_Speed_and_Consumption_Tweaks.Runtime;
+using Example;
 using HarmonyLib;
 using Xunit;
 
@@ -116,6 +118,46 @@ namespace Tests
 
             Assert.Equal(saved, Export(loaded));
             Assert.DoesNotContain(_fixture.LogSince(start), l => l.Contains("[SCT] vessel load"));
+
+            // A station saved mid-flight and loaded again flies its vessel on as the unsaved one
+            // does: saved on the way out, sailing in after the warp (it steers by its attitude,
+            // velocity and turn rate), and on the far pad leg (it glides from the approach pose),
+            // with proliferator points in the cargo. The two write the same record every tick, dock
+            // and come home at the same ticks, and deliver the same cargo.
+            foreach (var stage in new[] { 0, 1 })
+            {
+                var unsaved = MidFlight(stage);
+                var reloaded = MidFlight(stage);
+                var back = Reload(reloaded.Home);
+                (reloaded.Home.workShipDatas, reloaded.Home.workShipCount, reloaded.Home.idleShipCount) = (back.workShipDatas, back.workShipCount, back.idleShipCount);
+                int diverged = -1;
+                while (unsaved.BackIdleTick < 0 && unsaved.Ticks < 20000)
+                {
+                    unsaved.Tick();
+                    reloaded.Tick();
+                    if (diverged < 0 && !Export(unsaved.Home).SequenceEqual(Export(reloaded.Home))) diverged = unsaved.Ticks;
+                }
+                Assert.True(unsaved.BackIdleTick > 0, "the unsaved vessel did not come back");
+                Assert.Equal((unsaved.FarDockTick, unsaved.BackIdleTick, unsaved.Far.storage[0].count, unsaved.Far.storage[0].inc),
+                    (reloaded.FarDockTick, reloaded.BackIdleTick, reloaded.Far.storage[0].count, reloaded.Far.storage[0].inc));
+                Assert.Equal(-1, diverged);
+            }
+        }
+
+        /// <summary>
+        /// The example's round trip with 3 proliferator points per item in the home store, run to
+        /// the first outbound tick at the stage (0: sailing in after the warp, 1: on the far pad leg).
+        /// </summary>
+        private static ExampleRemote MidFlight(int stage)
+        {
+            var data = new GameData();
+            data.history.SetForNewGame();
+            var remote = ExampleRemote.Create(data);
+            remote.Home.storage[0].inc = 3 * ExampleRemote.ShipCarries;
+            bool There(ShipData s) => remote.Home.workShipCount == 1 && s.direction > 0 && s.stage == stage && (stage != 0 || (remote.MaxWarpState == 1f && s.warpState == 0f));
+            while (!There(remote.Home.workShipDatas[0]) && remote.Ticks < 20000) remote.Tick();
+            Assert.True(There(remote.Home.workShipDatas[0]), "the vessel never reached stage " + stage);
+            return remote;
         }
 
         private static bool OtherPrefix() => true;

@@ -211,14 +211,21 @@ public class StationComponent
             s.direction = r.ReadInt32();
             s.t = r.ReadSingle();
             s.uPos = new VectorLF3(r.ReadDouble(), r.ReadDouble(), r.ReadDouble());
+            s.uVel = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
             s.uSpeed = r.ReadSingle();
             s.warpState = r.ReadSingle();
+            s.uRot = new Quaternion(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
+            s.uAngularVel = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
+            s.uAngularSpeed = r.ReadSingle();
+            s.pPosTemp = new VectorLF3(r.ReadDouble(), r.ReadDouble(), r.ReadDouble());
+            s.pRotTemp = new Quaternion(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
             s.warperCnt = r.ReadInt32();
             s.otherGId = r.ReadInt32();
             s.planetA = r.ReadInt32();
             s.planetB = r.ReadInt32();
             s.itemId = r.ReadInt32();
             s.itemCount = r.ReadInt32();
+            s.inc = r.ReadInt32();
             s.shipIndex = r.ReadInt32();
         }
     }
@@ -238,14 +245,21 @@ public class StationComponent
             w.Write(s.direction);
             w.Write(s.t);
             w.Write(s.uPos.x); w.Write(s.uPos.y); w.Write(s.uPos.z);
+            w.Write(s.uVel.x); w.Write(s.uVel.y); w.Write(s.uVel.z);
             w.Write(s.uSpeed);
             w.Write(s.warpState);
+            w.Write(s.uRot.x); w.Write(s.uRot.y); w.Write(s.uRot.z); w.Write(s.uRot.w);
+            w.Write(s.uAngularVel.x); w.Write(s.uAngularVel.y); w.Write(s.uAngularVel.z);
+            w.Write(s.uAngularSpeed);
+            w.Write(s.pPosTemp.x); w.Write(s.pPosTemp.y); w.Write(s.pPosTemp.z);
+            w.Write(s.pRotTemp.x); w.Write(s.pRotTemp.y); w.Write(s.pRotTemp.z); w.Write(s.pRotTemp.w);
             w.Write(s.warperCnt);
             w.Write(s.otherGId);
             w.Write(s.planetA);
             w.Write(s.planetB);
             w.Write(s.itemId);
             w.Write(s.itemCount);
+            w.Write(s.inc);
             w.Write(s.shipIndex);
         }
     }
