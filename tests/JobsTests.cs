@@ -162,24 +162,28 @@ namespace Tests
             // Half the energy per meter and twice the take-off: 100 m × 10000 × 2 + 1,600,000 = 3.6 MJ.
             using (new TempSettings((Drone.DroneEnergyTransitMultiplier, 0.5), (Drone.DroneEnergyTakeOffMultiplier, 2.0)))
             {
-                var d = RunDrones(4000, eachTick: p =>
+                // Station 1 demands 600 copper: five return loads bring 500, and with no iron left
+                // to carry out, one empty fetch trip brings the last 100.
+                var d = RunDrones(8000, setup: p => p.Iron.storage[1].max = 600, eachTick: p =>
                 {
                     // By tick 10 five drones left with 100 iron each; the demand store has booked all 500.
                     if (p.Ticks == 10) Assert.Equal((5, 500, 500), (p.Dispatches, p.Iron.storage[0].count, p.Copper.storage[0].localOrder));
                 });
                 long cost = DispatchCost(d);
                 Assert.InRange(cost, 3599000, 3601000);
-                Assert.Equal(5 * cost, d.EnergyCharged);
+                Assert.Equal(6 * cost, d.EnergyCharged);
                 Assert.Equal(ExampleDrones.EnergyMax, d.Copper.energy); // station 2 never dispatched
-                // 500 iron out; 300 copper came back as return loads, as station 1 demanded it.
-                Assert.Equal((500, 500, 300, 700), (d.Iron.storage[0].count, d.Copper.storage[0].count, d.Iron.storage[1].count, d.Copper.storage[1].count));
+                // 500 iron out; 600 copper came back, 500 as return loads and 100 fetched.
+                Assert.Equal((500, 500, 600, 400), (d.Iron.storage[0].count, d.Copper.storage[0].count, d.Iron.storage[1].count, d.Copper.storage[1].count));
+                // The fetch's home booking too is undone once it is home.
                 Assert.All(d.Iron.storage.Concat(d.Copper.storage), s => Assert.Equal(0, s.localOrder));
                 Assert.Equal((5, 0), (d.Iron.idleDroneCount, d.Iron.workDroneCount));
                 // Each item counts once when it leaves and once when it lands; each trip notifies
-                // its delivery and its homecoming.
+                // its homecoming and a loaded drone also its delivery, each notice with its 100 items.
                 var counts = d.Factory.gameData.statistics.traffic.counts;
-                Assert.Equal((1000L, 600L), (counts[("PlanetInternal", ExampleDrones.PlanetId, ExampleDrones.IronOre)], counts[("PlanetInternal", ExampleDrones.PlanetId, ExampleDrones.CopperOre)]));
-                Assert.Equal(10, d.Factory.droneDeliveries);
+                Assert.Equal((1000L, 1200L), (counts[("PlanetInternal", ExampleDrones.PlanetId, ExampleDrones.IronOre)], counts[("PlanetInternal", ExampleDrones.PlanetId, ExampleDrones.CopperOre)]));
+                Assert.Equal(11, d.Factory.droneDeliveries);
+                Assert.All(d.Factory.droneDeliveryCounts, c => Assert.Equal(100, c));
             }
         }
 

@@ -662,12 +662,12 @@ namespace DSP_Speed_and_Consumption_Tweaks.Runtime
 
                             var traffic = factory.gameData.statistics.traffic;
                             traffic.RegisterPlanetInternalStat(factory.planetId, workDroneDatas[i].itemId, workDroneDatas[i].itemCount);
+                            factory.NotifyDroneDelivery(factory, station, endStation, workDroneDatas[i].itemId, workDroneDatas[i].itemCount);
 
                             // Cargo is cleared, so the drone flies home empty unless a return load
                             // is found below.
                             workDroneDatas[i].itemCount = 0;
                             workDroneDatas[i].inc = 0;
-                            factory.NotifyDroneDelivery(factory, station, endStation, workDroneDatas[i].itemId, workDroneDatas[i].itemCount);
 
                             // The booking on the far store is undone only if that slot still holds
                             // the ordered item; ClearOther then resets the far side of the order.
@@ -806,8 +806,6 @@ namespace DSP_Speed_and_Consumption_Tweaks.Runtime
                                     workDroneOrders[i].thisOrdered += diff;
                                 }
                             }
-
-                            workDroneOrders[i].ClearThis();
                         }
                     }
 

@@ -253,8 +253,10 @@ public class PlanetFactory
     public FactorySystem factorySystem = new FactorySystem();
     public int droneDeliveries;
     public int shipDeliveries;
+    /// <summary>The item count each drone delivery notice carried, in the order they came.</summary>
+    public List<int> droneDeliveryCounts = new List<int>();
 
-    public void NotifyDroneDelivery(PlanetFactory factory, StationComponent from, StationComponent to, int itemId, int itemCount) => droneDeliveries++;
+    public void NotifyDroneDelivery(PlanetFactory factory, StationComponent from, StationComponent to, int itemId, int itemCount) { droneDeliveries++; droneDeliveryCounts.Add(itemCount); }
 
     public void NotifyShipDelivery(int planetA, StationComponent from, int planetB, StationComponent to, int itemId, int itemCount) => shipDeliveries++;
 }
