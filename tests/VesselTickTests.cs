@@ -95,11 +95,14 @@ namespace Tests
             Assert.Equal(expected, remote.DispatchEnergy);
         }
 
-        /// <summary>Other profiles than the round trip's: a faster approach with timed pad legs, and a faster vessel that may not warp.</summary>
+        /// <summary>
+        /// Other profiles than the round trip's: a faster approach with pad legs timed unequally at
+        /// the two ends (4 s at home, 5 s at the far station), and a faster vessel that may not warp.
+        /// </summary>
         [Theory]
-        [InlineData(400f, 1000.0, 2.0, 1e3)]
-        [InlineData(1600f, 400.0, 0.0, 1e9)]
-        public void TripEstimate_IsWithinAFifthOfTheSimulatedTrip(float sailSpeed, double approach, double padSeconds, double warpEnableDist)
+        [InlineData(400f, 1000.0, 4.0, 5.0, 1e3)]
+        [InlineData(1600f, 400.0, 0.0, 0.0, 1e9)]
+        public void TripEstimate_IsWithinATenthOfTheSimulatedTrip(float sailSpeed, double approach, double padSeconds, double farPadSeconds, double warpEnableDist)
         {
             var approachEntry = DSP_Config.Logistic_SHIP_CONFIG.approchSpeed;
             var pad = DSP_Config.Logistic_SHIP_CONFIG.ShipPadLegSeconds;
@@ -107,7 +110,7 @@ namespace Tests
             var saved = (approachEntry.Value, pad.Value, farPad.Value);
             try
             {
-                (approachEntry.Value, pad.Value, farPad.Value) = (approach, padSeconds, padSeconds);
+                (approachEntry.Value, pad.Value, farPad.Value) = (approach, padSeconds, farPadSeconds);
                 for (int i = 0; i < 5; i++) _fixture.Host.Frame();
                 var remote = NewRemote();
                 remote.Data.history.logisticShipSailSpeed = sailSpeed;
@@ -116,7 +119,7 @@ namespace Tests
 
                 var flown = remote.FarDockTick - remote.DispatchTick;
                 Assert.True(remote.FarDockTick > 0, "the vessel did not reach the far dock");
-                Assert.True(Math.Abs(remote.EstimatedFrames - flown) <= flown * 0.2, $"estimate {remote.EstimatedFrames}, flown {flown}");
+                Assert.True(Math.Abs(remote.EstimatedFrames - flown) <= flown * 0.1, $"estimate {remote.EstimatedFrames}, flown {flown}");
             }
             finally
             {

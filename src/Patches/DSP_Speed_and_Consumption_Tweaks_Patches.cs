@@ -182,7 +182,10 @@ internal static class StationEtaPatches
         float sailFactor = vp.Num8;
         float sailOffset = vp.Num9;
         float approachRate = vp.Num10;
-        float padLegRate = vp.Num14;
+        // The tick flies each pad leg at its station's rate: outbound (direction 1) it lifts at
+        // this station and lands at the target, returning the other way round.
+        float liftRate = VesselProfile.PadLegRate(vp.Num14, direction > 0 ? TweakRuntime.ShipPadLegSeconds : TweakRuntime.ShipFarPadLegSeconds);
+        float landingRate = VesselProfile.PadLegRate(vp.Num14, direction > 0 ? TweakRuntime.ShipFarPadLegSeconds : TweakRuntime.ShipPadLegSeconds);
         float takeoffAccel = vp.Num11;
         float cruiseAccel = vp.Num12;
         // Speed at the end of the climb, from v² = 2ad, with d equal to the body radius for
@@ -200,10 +203,10 @@ internal static class StationEtaPatches
         // depends on approachRate.
         int decelFrames = (int)((System.Math.Log((double)(decelRate * decelDistance / landingSpeed + 1f)) - System.Math.Log((double)(decelRate * 6f * approachRate / landingSpeed + 1f))) / (double)decelRate * 60.0 + 1.0);
         // Fixed frames are 60 plus the two pad legs, and each leg is rounded up by adding 1 before
-        // truncation: padLegRate 0.5 adds 3 and 4, for 67 in total.
+        // truncation: liftRate and landingRate 0.5 add 3 and 4, for 67 in total.
         int frames = 60;
-        frames += (int)(1f / padLegRate + 1f);
-        frames += (int)(1.5f / padLegRate + 1f);
+        frames += (int)(1f / liftRate + 1f);
+        frames += (int)(1.5f / landingRate + 1f);
         double warpMargin = 5000.0 + 0.25 * shipSailSpeed;
         // Warp needs room beyond the acceleration run and this margin: sail speed 1000 gives a
         // margin of 5250, so a 6000-unit trip with 1000 units of acceleration leaves −250 and warp
@@ -331,7 +334,7 @@ internal static class StationEtaPatches
             // ship carries a warper.
             if (ship.stage * ship.direction < 0)
             {
-                frames = TripTime(station, astroPoses, targetStation, shipSailSpeed, shipWarpSpeed, ship.warperCnt > 0, ship.direction, shipIndex);
+                frames = TripTime(station, astroPoses, targetStation, shipSailSpeed, shipWarpSpeed, ship.warperCnt > 0, ship.direction, ship.shipIndex);
                 switch (ship.stage)
                 {
                     // Example: t 0.5 in stage −2 or 2 subtracts 15 frames; in stage −1 with
@@ -373,7 +376,7 @@ internal static class StationEtaPatches
 
         AstroData sourceAstro = astroPoses[station.planetId];
         AstroData targetAstro = astroPoses[targetStation.planetId];
-        Vector3 sourceLocal = station.shipDiskPos[shipIndex];
+        Vector3 sourceLocal = station.shipDiskPos[ship.shipIndex];
         sourceLocal += sourceLocal.normalized * 25f;
         StationComponent.lpos2upos_out(ref sourceAstro.uPos, ref sourceAstro.uRot, ref sourceLocal, out sourceUPos);
         Vector3 targetLocal = targetStation.shipDockPos;
@@ -390,15 +393,14 @@ internal static class StationEtaPatches
         float sailFactor = vp.Num8;
         float sailOffset = vp.Num9;
         float approachRate = vp.Num10;
-        float padLegRate = vp.Num14;
         float takeoffAccel = vp.Num11;
         float cruiseAccel = vp.Num12;
         double departureDistance = fromDeparture.magnitude;
         double remaining = toDock.magnitude;
         // Only 30 fixed frames and one pad leg are charged here, against 60 frames and two legs in
-        // TripTime.
+        // TripTime: the landing, at the rate of the station landed at.
         frames = 30;
-        frames += (int)(1.5f / padLegRate + 1f);
+        frames += (int)(1.5f / (ship.direction > 0 ? farPadRate : nearPadRate) + 1f);
         float exitSpeed = shipSailSpeed;
         // Within 1.5 radii the ship is still climbing; exitSpeed adds the speed still to be gained
         // over the rest of the climb (factor 8 or 2 by direction) to the current speed, and the
