@@ -40,7 +40,7 @@ namespace Example
         public int DispatchTick = -1, FarDockTick = -1, BackIdleTick = -1;
         /// <summary>CalcRemoteSingleTripTime at dispatch.</summary>
         public int EstimatedFrames;
-        /// <summary>Home energy spent by the dispatch tick, net of that tick's income.</summary>
+        /// <summary>Home energy spent by the dispatch tick (the remote tick adds no income).</summary>
         public long DispatchEnergy;
         /// <summary>Highest warp state seen on the trip.</summary>
         public float MaxWarpState;
@@ -126,7 +126,7 @@ namespace Example
             if (DispatchTick < 0 && wasIdle && Home.workShipCount == 1)
             {
                 DispatchTick = Ticks;
-                DispatchEnergy = energyBefore + Home.energyPerTick - Home.energy;
+                DispatchEnergy = energyBefore - Home.energy;
                 EstimatedFrames = Home.CalcRemoteSingleTripTime(AstroPoses, Far, h.logisticShipSailSpeed, h.logisticShipWarpSpeed, Home.workShipDatas[0].warperCnt > 0, 1, 0);
             }
             if (DispatchTick < 0 || BackIdleTick >= 0) return;

@@ -63,15 +63,16 @@ namespace Tests
             switch (lack)
             {
                 case "no idle vessel": home.idleShipCount = 0; break;
-                case "too little energy": home.energy = 100_000_000L; home.energyPerTick = 0; break;
+                case "too little energy": home.energy = 100_000_000L; break;
                 case "too little stock": home.storage[0].count = ExampleRemote.ShipCarries - 1; break;
                 case "no pair": home.remotePairOffsets = new int[7]; break;
             }
-            var stock = home.storage[0].count;
+            var (stock, energy) = (home.storage[0].count, home.energy);
             for (int i = 0; i < 10; i++) remote.Tick();
 
             Assert.Equal(0, home.workShipCount);
-            Assert.Equal(stock, home.storage[0].count);
+            // The remote tick adds no income: that comes with the local tick, scaled by power.
+            Assert.Equal((stock, energy), (home.storage[0].count, home.energy));
             Assert.Equal(0, remote.Far.storage[0].remoteOrder);
         }
 
@@ -81,18 +82,32 @@ namespace Tests
         public void Dispatch_TakesAWarperOnlyForALongTrip(bool longTrip)
         {
             var remote = NewRemote();
-            if (!longTrip) remote.Home.warpEnableDist = 1e9;
+            var home = remote.Home;
+            if (!longTrip) home.warpEnableDist = 1e9;
+            else
+            {
+                // The warper slot is empty; 10 warpers with inc 20 wait in a second store.
+                home.warperCount = 0;
+                home.storage = new[] { home.storage[0], new StationStore { itemId = 1210, count = 10, inc = 20, max = 100 } };
+                home.priorityLocks = new StationPriorityLock[2];
+            }
             remote.Tick();
 
-            Assert.Equal(1, remote.Home.workShipCount);
-            Assert.Equal(longTrip ? 1 : 0, remote.Home.workShipDatas[0].warperCnt);
-            Assert.Equal(longTrip ? 1 : 2, remote.Home.warperCount);
+            Assert.Equal(1, home.workShipCount);
+            Assert.Equal(longTrip ? 1 : 0, home.workShipDatas[0].warperCnt);
+            Assert.Equal(longTrip ? 0 : 2, home.warperCount);
             Assert.Equal(longTrip ? 1 : 0, remote.ConsumeRegister[1210]);
             // The warp's energy comes only with the warp.
             var distance = (remote.AstroPoses[101].uPos - remote.AstroPoses[201].uPos).magnitude;
             var expected = (long)(TweakRuntime.ShipEnergyTakeOff + distance * TweakRuntime.ShipEnergyPerMeter
                 + remote.Data.history.logisticShipSailSpeed * TweakRuntime.ShipEnergyForMaxSpeed + (longTrip ? TweakRuntime.ShipEnergyPerWarp : 0.0));
             Assert.Equal(expected, remote.DispatchEnergy);
+            if (!longTrip) return;
+            Assert.Equal((9, 18), (home.storage[1].count, home.storage[1].inc));
+            // More warpers in store than the slot holds: it fills to warperMaxCount and stops.
+            (home.storage[1].count, home.storage[1].inc) = (60, 120);
+            for (int i = 0; i < 60; i++) remote.Tick();
+            Assert.Equal((50, 10, 20), (home.warperCount, home.storage[1].count, home.storage[1].inc));
         }
 
         /// <summary>

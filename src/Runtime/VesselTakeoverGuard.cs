@@ -25,9 +25,8 @@ namespace DSP_Speed_and_Consumption_Tweaks.Runtime
         /// <summary>The station fields VesselTick and its stages read and write.</summary>
         private static readonly string[] StationFields =
         {
-            "energy", "energyMax", "energyPerTick", "storage", "idleShipCount", "workShipCount", "workShipDatas",
-            "workShipOrders", "shipRenderers", "shipDiskPos", "shipDiskRot", "shipDockPos", "shipDockRot", "warperCount",
-            "warpEnableDist", "routePriority", "remotePairs", "remotePairOffsets", "remotePairProcesses", "priorityLocks",
+            "energy", "storage", "idleShipCount", "workShipCount", "workShipDatas", "workShipOrders", "shipRenderers",
+            "shipDiskPos", "shipDiskRot", "shipDockPos", "shipDockRot", "warperCount", "warperMaxCount", "warpEnableDist", "routePriority", "remotePairs", "remotePairOffsets", "remotePairProcesses", "priorityLocks",
         };
 
         /// <summary>1 once Resolve has run, so the lookups are made only once.</summary>

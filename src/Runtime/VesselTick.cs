@@ -1,6 +1,7 @@
 /*
  * The whole remote (vessel) tick of one station, run in place of the game's InternalTickRemote.
- * Each tick it charges the station's energy and ages its slot locks; then, when the station has an
+ * Each tick it moves a stored warper into the warper slot and ages its slot locks (the station's
+ * energy income comes with its local tick, scaled by its power); then, when the station has an
  * idle vessel, it dispatches at most one along a remote supply/demand pair; then it steps every
  * working vessel through its stage: the home dwell and pad (VesselTickOrigin, stage below 0), the
  * flight (VesselTickTransit, stage 0) or the far pad and dwell (VesselTickFarEnd, stage above 0),
@@ -34,9 +35,23 @@ internal static class VesselTick
         int shipCarries, StationComponent[] gStationPool, AstroData[] astroPoses, ref VectorLF3 relativePos, ref Quaternion relativeRot,
         bool starmap, int[] consumeRegister)
     {
-        // The station's income for this tick, capped at its buffer.
-        station.energy += station.energyPerTick;
-        if (station.energy > station.energyMax) station.energy = station.energyMax;
+        // As the game's remote tick does, the warper slot takes one warper a tick from the first
+        // store holding warpers (item 1210) until it holds warperMaxCount, with that warper's
+        // share of the store's proliferator points: e.g. 10 warpers with inc 20 leave 9 with 18.
+        if (station.warperCount < station.warperMaxCount)
+        {
+            lock (station.storage)
+            {
+                for (var i = 0; i < station.storage.Length; i++)
+                {
+                    if (station.storage[i].itemId != 1210 || station.storage[i].count <= 0) continue;
+                    station.storage[i].inc -= station.storage[i].inc / station.storage[i].count;
+                    station.storage[i].count--;
+                    station.warperCount++;
+                    break;
+                }
+            }
+        }
         VesselTickFarEnd.DecayPriorityLocks(station);
 
         var profile = new VesselProfile(shipSailSpeed, shipWarpSpeed);

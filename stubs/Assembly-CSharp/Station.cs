@@ -174,6 +174,7 @@ public class StationComponent
     public Vector3 shipDockPos;
     public Quaternion shipDockRot = Quaternion.identity;
     public int warperCount;
+    public int warperMaxCount = 50;
     public double warpEnableDist = 20000.0;
     public ERemoteRoutePriority routePriority = ERemoteRoutePriority.Ignore;
     public SupplyDemandPair[] remotePairs = new SupplyDemandPair[0];
