@@ -3,7 +3,7 @@
  * load's log, the attribution verdict with this plug-in's prefix missing and with a second
  * Harmony id on the same method, and the load sanitizer on a broken and on a sound station read
  * back through the patched StationComponent.Import, where a sound station saved mid-flight flies
- * its vessel on as the unsaved one does.
+ * its vessel on and undoes its bookings as the unsaved one does.
  */
 using System.IO;
 using System.Linq;
@@ -122,14 +122,16 @@ namespace Tests
             // A station saved mid-flight and loaded again flies its vessel on as the unsaved one
             // does: saved on the way out, sailing in after the warp (it steers by its attitude,
             // velocity and turn rate), and on the far pad leg (it glides from the approach pose),
-            // with proliferator points in the cargo. The two write the same record every tick, dock
-            // and come home at the same ticks, and deliver the same cargo.
+            // with proliferator points in the cargo. The two write the same record and order every
+            // tick, dock and come home at the same ticks, deliver the same cargo and settle every
+            // booking.
             foreach (var stage in new[] { 0, 1 })
             {
                 var unsaved = MidFlight(stage);
                 var reloaded = MidFlight(stage);
                 var back = Reload(reloaded.Home);
-                (reloaded.Home.workShipDatas, reloaded.Home.workShipCount, reloaded.Home.idleShipCount) = (back.workShipDatas, back.workShipCount, back.idleShipCount);
+                (reloaded.Home.workShipDatas, reloaded.Home.workShipOrders) = (back.workShipDatas, back.workShipOrders);
+                (reloaded.Home.workShipCount, reloaded.Home.idleShipCount) = (back.workShipCount, back.idleShipCount);
                 int diverged = -1;
                 while (unsaved.BackIdleTick < 0 && unsaved.Ticks < 20000)
                 {
@@ -140,6 +142,9 @@ namespace Tests
                 Assert.True(unsaved.BackIdleTick > 0, "the unsaved vessel did not come back");
                 Assert.Equal((unsaved.FarDockTick, unsaved.BackIdleTick, unsaved.Far.storage[0].count, unsaved.Far.storage[0].inc),
                     (reloaded.FarDockTick, reloaded.BackIdleTick, reloaded.Far.storage[0].count, reloaded.Far.storage[0].inc));
+                // The loaded orders undo the bookings as the unsaved ones do: every one ends at 0.
+                Assert.Equal((0, 0), (unsaved.Far.storage[0].remoteOrder, unsaved.Home.storage[0].remoteOrder));
+                Assert.Equal((0, 0), (reloaded.Far.storage[0].remoteOrder, reloaded.Home.storage[0].remoteOrder));
                 Assert.Equal(-1, diverged);
             }
         }

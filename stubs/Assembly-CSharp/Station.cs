@@ -192,7 +192,7 @@ public class StationComponent
         isStellar = _isStellar;
     }
 
-    /// <summary>Reads the station's vessels as Export wrote them.</summary>
+    /// <summary>Reads the station's vessels and their orders as Export wrote them.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Import(BinaryReader r)
     {
@@ -228,6 +228,13 @@ public class StationComponent
             s.itemCount = r.ReadInt32();
             s.inc = r.ReadInt32();
             s.shipIndex = r.ReadInt32();
+            ref var o = ref workShipOrders[i];
+            o.otherStationGId = r.ReadInt32();
+            o.thisIndex = r.ReadInt32();
+            o.otherIndex = r.ReadInt32();
+            o.itemId = r.ReadInt32();
+            o.thisOrdered = r.ReadInt32();
+            o.otherOrdered = r.ReadInt32();
         }
     }
 
@@ -240,8 +247,9 @@ public class StationComponent
         w.Write(idleShipCount);
         w.Write(workShipCount);
         w.Write(workShipDatas.Length);
-        foreach (var s in workShipDatas)
+        for (int i = 0; i < workShipDatas.Length; i++)
         {
+            var s = workShipDatas[i];
             w.Write(s.stage);
             w.Write(s.direction);
             w.Write(s.t);
@@ -262,6 +270,13 @@ public class StationComponent
             w.Write(s.itemCount);
             w.Write(s.inc);
             w.Write(s.shipIndex);
+            var o = workShipOrders[i];
+            w.Write(o.otherStationGId);
+            w.Write(o.thisIndex);
+            w.Write(o.otherIndex);
+            w.Write(o.itemId);
+            w.Write(o.thisOrdered);
+            w.Write(o.otherOrdered);
         }
     }
 
