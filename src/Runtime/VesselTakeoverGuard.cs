@@ -26,7 +26,8 @@ namespace DSP_Speed_and_Consumption_Tweaks.Runtime
         private static readonly string[] StationFields =
         {
             "energy", "storage", "idleShipCount", "workShipCount", "workShipDatas", "workShipOrders", "shipRenderers",
-            "shipDiskPos", "shipDiskRot", "shipDockPos", "shipDockRot", "warperCount", "warperMaxCount", "warpEnableDist", "routePriority", "remotePairs", "remotePairOffsets", "remotePairProcesses", "priorityLocks",
+            "shipDiskPos", "shipDiskRot", "shipDockPos", "shipDockRot", "warperCount", "warperMaxCount", "warpEnableDist",
+            "routePriority", "remotePairs", "remotePairOffsets", "remotePairProcesses", "priorityLocks",
         };
 
         /// <summary>1 once Resolve has run, so the lookups are made only once.</summary>
