@@ -680,19 +680,19 @@ namespace DSP_Speed_and_Consumption_Tweaks
             using (Stream stream = assembly.GetManifestResourceStream(
                        "DSP_Speed_and_Consumption_Tweaks.expectedInstructions.csv"))
             {
-                if (stream == null)
-                {
-                    Log.LogWarning("[SCT] expectedInstructions resource missing");
-                    return null;
-                }
                 // List the resources once, so a missing file in a build is
                 // diagnosable from the log instead of silent
                 if (!_resourceNamesLogged)
                 {
                     _resourceNamesLogged = true;
-                    // Logged at debug level, and only when the resource was found.
+                    // Logged at debug level, whether or not the resource was found.
                     Log.LogDebug("[SCT] expectedInstructions resources: "
                                  + string.Join(",", assembly.GetManifestResourceNames()));
+                }
+                if (stream == null)
+                {
+                    Log.LogWarning("[SCT] expectedInstructions resource missing");
+                    return null;
                 }
                 // Byte-order detection is on, so a BOM at the start of the resource is consumed
                 // and does not end up in the first header cell.

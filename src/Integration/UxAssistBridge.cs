@@ -368,9 +368,9 @@ namespace DSP_Speed_and_Consumption_Tweaks.Integration
 
         private static void SelectSection(string section)
         {
-            // Section names are compared ordinally, and a null or empty name leaves every panel's
-            // active state unchanged.
-            if (string.IsNullOrEmpty(section))
+            // Section names are compared ordinally, and a null name leaves every panel's active
+            // state unchanged; the empty name is the section of settings with a blank label.
+            if (section == null)
             {
                 return;
             }
@@ -647,6 +647,9 @@ namespace DSP_Speed_and_Consumption_Tweaks.Integration
             catch (Exception exception)
             {
                 DSP_Speed_and_Consumption_Tweaks_Plugin.Log.LogError(exception.ToString());
+                // A value the setting's type can't hold (e.g. 1e12 for an int) shows the stored
+                // value again.
+                ResetFieldText(d);
             }
         }
 

@@ -821,12 +821,13 @@ namespace DSP_Speed_and_Consumption_Tweaks.Runtime
                         factory.NotifyDroneDelivery(factory, fromStation, station, workDroneDatas[i].itemId, workDroneDatas[i].itemCount);
 
                         // Undoes the drone's booking on the home store when its order names an
-                        // item.
+                        // item, and only if that slot still holds the ordered item.
                         if (workDroneOrders[i].itemId > 0)
                         {
                             lock (station.storage)
                             {
-                                station.storage[workDroneOrders[i].thisIndex].localOrder -= workDroneOrders[i].thisOrdered;
+                                if (station.storage[workDroneOrders[i].thisIndex].itemId == workDroneOrders[i].itemId)
+                                    station.storage[workDroneOrders[i].thisIndex].localOrder -= workDroneOrders[i].thisOrdered;
                             }
                             workDroneOrders[i].ClearThis();
                         }

@@ -17,15 +17,16 @@ namespace DSP_Speed_and_Consumption_Tweaks.Runtime {
     internal static class VesselWatchdog {
         private const int DeadlineTicks = 200;
         /// <summary>
-        /// _armed and _warned are 0/1 flags set with CompareExchange, so concurrent callers cannot
-        /// arm or warn twice.
+        /// _armed and _warned are flags set with CompareExchange, so concurrent callers cannot
+        /// arm or warn twice; _armed is 2 until the arm tick is stored and 1 after, so Check never
+        /// measures from a tick not yet written.
         /// </summary>
         private static int _armed;
         private static long _armTick;
         private static int _warned;
 
         internal static void Arm(string why) {
-            if (Interlocked.CompareExchange(ref _armed, 1, 0) != 0) {
+            if (Interlocked.CompareExchange(ref _armed, 2, 0) != 0) {
                 return;
             }
             // If reading GameMain.gameTick throws, arming still happens, with tick 0.
@@ -36,11 +37,12 @@ namespace DSP_Speed_and_Consumption_Tweaks.Runtime {
             catch (Exception) {
             }
             _armTick = tick;
+            Volatile.Write(ref _armed, 1);
             DSP_Speed_and_Consumption_Tweaks_Plugin.Log.LogInfo("[SCT] vessel watchdog: armed by StationComponent." + why + " at tick=" + tick + " deadline=" + DeadlineTicks + " ticks");
         }
 
         internal static void Check() {
-            if (Volatile.Read(ref _armed) == 0) {
+            if (Volatile.Read(ref _armed) != 1) {
                 return;
             }
             if (Volatile.Read(ref _warned) != 0) {

@@ -7,6 +7,8 @@
  */
 using System;
 using System.Globalization;
+using System.Linq;
+using System.Reflection.Emit;
 using System.Text;
 using HarmonyLib;
 
@@ -106,9 +108,17 @@ namespace DSP_Speed_and_Consumption_Tweaks.Utils
                         .Append("  ").Append(Describe(instruction))
                         .Append('\n');
                 }
-                // Each step adds only the opcode's own Size, so the IL_ column is the running sum
-                // of opcode sizes of all earlier instructions.
-                offset += instruction.opcode.Size;
+                // Each step adds the opcode's own Size and its operand's bytes, so the IL_ column
+                // is the running sum of the sizes of all earlier instructions; e.g. a call is 1 + 4.
+                offset += instruction.opcode.Size + instruction.opcode.OperandType switch
+                {
+                    OperandType.InlineNone => 0,
+                    OperandType.ShortInlineBrTarget or OperandType.ShortInlineI or OperandType.ShortInlineVar => 1,
+                    OperandType.InlineVar => 2,
+                    OperandType.InlineI8 or OperandType.InlineR => 8,
+                    OperandType.InlineSwitch => 4 + 4 * ((Array)instruction.operand).Length,
+                    _ => 4,
+                };
             }
 
             return sb.ToString();
@@ -120,14 +130,16 @@ namespace DSP_Speed_and_Consumption_Tweaks.Utils
         {
             // A null operand leaves the operand column blank, as for opcodes such as ret or
             // ldarg.0.
-            string operand = instruction.operand == null ? "" : instruction.operand.ToString();
+            // A Label prints only its type name, so labels are written as L plus their number,
+            // the same on a branch and on its target.
+            string operand = instruction.operand == null ? "" : instruction.operand is Label target ? "L" + target.GetHashCode() : instruction.operand.ToString();
             if (instruction.labels == null || instruction.labels.Count == 0)
             {
                 return operand;
             }
             // Labels follow the operand in square brackets, comma separated, so a reader can see
             // which row a branch targets.
-            return operand + " [" + string.Join(",", instruction.labels) + "]";
+            return operand + " [" + string.Join(",", instruction.labels.Select(l => "L" + l.GetHashCode())) + "]";
         }
     }
 }

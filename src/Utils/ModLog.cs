@@ -159,6 +159,9 @@ namespace DSP_Speed_and_Consumption_Tweaks.Utils
         }
 
         /// <summary>Flushes buffered lines to file(s). Safe from any thread; a failed flush disables further writes.</summary>
+        // Synchronized: one flush at a time, so two threads never open the same file at once and
+        // each drained batch is written before the next is drained.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void Flush()
         {
             // The IsActive check happens before locking, so a disabled log never takes Gate here.

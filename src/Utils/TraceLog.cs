@@ -107,7 +107,7 @@ namespace DSP_Speed_and_Consumption_Tweaks.Utils
             if (!IsActive) { return; }
             var file = Safe(scope) + "." + Safe(trace) + ".csv";
             var key = file + "|" + EntityKey(owner, entity);
-            // Heartbeat time is system uptime, not game ticks. Example: 2.0 is written at 10 s,
+            // Heartbeat time is real time, not game ticks. Example: 2.0 is written at 10 s,
             // 2.0000004 at 12 s is dropped, and 2.0 at 15.1 s is written again because 5 s have
             // passed.
             var heartbeat = HeartbeatClock();
@@ -220,8 +220,9 @@ namespace DSP_Speed_and_Consumption_Tweaks.Utils
 
         private static double HeartbeatClock()
         {
-            // Milliseconds since system start, returned as seconds.
-            return Environment.TickCount / 1000.0;
+            // A 64-bit monotonic timer, returned as seconds; Environment.TickCount would wrap
+            // negative after about 24.9 days of uptime.
+            return System.Diagnostics.Stopwatch.GetTimestamp() / (double)System.Diagnostics.Stopwatch.Frequency;
         }
 
         /// <summary>

@@ -210,8 +210,8 @@ namespace DSP_Speed_and_Consumption_Tweaks.Utils
                     }
                 }
                 if (sb.Length == 0) { return; }
-                // The header waits until game data exists.
-                if (!_headerWritten && !TryWriteHeader()) { return; }
+                // The header waits until game data exists, and the drained rows wait with it.
+                if (!_headerWritten && !TryWriteHeader()) { Completed.Enqueue(sb); return; }
                 // Each flush makes one append, and a failure turns the trace off for the session.
                 try { File.AppendAllText(_file, sb.ToString(), Encoding.UTF8); }
                 catch (Exception) { _disabled = true; }
