@@ -215,6 +215,13 @@ namespace Tests
             Assert.InRange(ramp0.transit, 1498, 1502);
             Assert.InRange(baseline.transit, 2230, 2250);
             Assert.InRange(ramp0.taxi, 358, 362);
+            // A slow drone on a long ramp still docks and comes home, though near each dock its
+            // speed falls below what moves t by a float step.
+            using (new TempSettings((Drone.DroneTravelSpeedMutliplier, 0.2), (Drone.DroneRampDistance, 500.0)))
+            {
+                var slow = RunDrones(60000, ironDemand: 100, copper: false);
+                Assert.Equal((0, 100), (slow.InFlight, slow.Delivered));
+            }
         }
 
         [Theory]

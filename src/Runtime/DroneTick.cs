@@ -118,7 +118,10 @@ namespace DSP_Speed_and_Consumption_Tweaks.Runtime
             else
                 v = droneSpeed;
 
-            return v / 60f;
+            // The step is at least a millionth of the trip: near a dock the speed falls towards 0,
+            // and a step below half a float step of t would leave t where it is, so the drone
+            // would never dock. E.g. at maxt 300 the floor is 0.0003 m, about ten float steps.
+            return Mathf.Max(v / 60f, maxt * 1e-6f);
         }
 
         // Main entry: returns nothing, mutates station
