@@ -179,15 +179,15 @@ internal static class StationEtaPatches
         StationComponent.lpos2upos_out(ref targetAstro.uPos, ref targetAstro.uRot, ref targetLocal, out targetUPos);
         double distance = (sourceUPos - targetUPos).magnitude;
         var vp = new VesselProfile(shipSailSpeed, shipWarpSpeed);
-        float sailFactor = vp.Num8;
-        float sailOffset = vp.Num9;
-        float approachRate = vp.Num10;
+        float sailFactor = vp.SailFactor;
+        float approachFactor = vp.ApproachFactor;
+        float approachRate = vp.ApproachRate;
         // The tick flies each pad leg at its station's rate: outbound (direction 1) it lifts at
         // this station and lands at the target, returning the other way round.
-        float liftRate = VesselProfile.PadLegRate(vp.Num14, direction > 0 ? TweakRuntime.ShipPadLegSeconds : TweakRuntime.ShipFarPadLegSeconds);
-        float landingRate = VesselProfile.PadLegRate(vp.Num14, direction > 0 ? TweakRuntime.ShipFarPadLegSeconds : TweakRuntime.ShipPadLegSeconds);
-        float takeoffAccel = vp.Num11;
-        float cruiseAccel = vp.Num12;
+        float liftRate = VesselProfile.PadLegRate(vp.PadRate, direction > 0 ? TweakRuntime.ShipPadLegSeconds : TweakRuntime.ShipFarPadLegSeconds);
+        float landingRate = VesselProfile.PadLegRate(vp.PadRate, direction > 0 ? TweakRuntime.ShipFarPadLegSeconds : TweakRuntime.ShipPadLegSeconds);
+        float takeoffAccel = vp.TakeoffAccel;
+        float cruiseAccel = vp.CruiseAccel;
         // Speed at the end of the climb, from v² = 2ad, with d equal to the body radius for
         // direction 1 and a quarter of it otherwise: radius 200 and takeoffAccel 1 give sqrt(400)
         // = 20 and sqrt(100) = 10.
@@ -196,7 +196,7 @@ internal static class StationEtaPatches
         // and accel 10 give 420 * 380 / 10 * 0.5 = 7980.
         float accelDistance = (shipSailSpeed + exitSpeed) * (shipSailSpeed - exitSpeed) / cruiseAccel * 0.5f;
         float decelRate = 0.382f * approachRate;
-        float landingSpeed = 0.15f * sailFactor + 6f * sailOffset;
+        float landingSpeed = 0.15f * sailFactor + 6f * approachFactor;
         float decelDistance = (shipSailSpeed - landingSpeed) / decelRate;
         // decelRate times decelDistance equals sail speed minus landingSpeed, so the first
         // logarithm is ln(sail speed / landingSpeed); the second subtracts a fixed tail that
@@ -325,8 +325,8 @@ internal static class StationEtaPatches
         var vp = new VesselProfile(shipSailSpeed, shipWarpSpeed);
         // Pad leg rates come from VesselProfile.PadLegRate with the configured near and far pad
         // seconds, so stage times follow those settings.
-        float nearPadRate = VesselProfile.PadLegRate(vp.Num14, TweakRuntime.ShipPadLegSeconds);
-        float farPadRate = VesselProfile.PadLegRate(vp.Num14, TweakRuntime.ShipFarPadLegSeconds);
+        float nearPadRate = VesselProfile.PadLegRate(vp.PadRate, TweakRuntime.ShipPadLegSeconds);
+        float farPadRate = VesselProfile.PadLegRate(vp.PadRate, TweakRuntime.ShipFarPadLegSeconds);
         if (ship.stage != 0)
         {
             // When stage and direction have opposite signs, the estimate is the whole TripTime
@@ -390,11 +390,11 @@ internal static class StationEtaPatches
         // remaining is to the dock being approached.
         VectorLF3 fromDeparture = ship.direction > 0 ? sourceAstro.uPos - ship.uPos : targetAstro.uPos - ship.uPos;
         VectorLF3 toDock = ship.direction > 0 ? targetUPos - ship.uPos : sourceUPos - ship.uPos;
-        float sailFactor = vp.Num8;
-        float sailOffset = vp.Num9;
-        float approachRate = vp.Num10;
-        float takeoffAccel = vp.Num11;
-        float cruiseAccel = vp.Num12;
+        float sailFactor = vp.SailFactor;
+        float approachFactor = vp.ApproachFactor;
+        float approachRate = vp.ApproachRate;
+        float takeoffAccel = vp.TakeoffAccel;
+        float cruiseAccel = vp.CruiseAccel;
         double departureDistance = fromDeparture.magnitude;
         double remaining = toDock.magnitude;
         // Only 30 fixed frames and one pad leg are charged here, against 60 frames and two legs in
@@ -412,7 +412,7 @@ internal static class StationEtaPatches
         exitSpeed = exitSpeed < shipSailSpeed ? exitSpeed : shipSailSpeed;
         float accelDistance = (shipSailSpeed + exitSpeed) * (shipSailSpeed - exitSpeed) / cruiseAccel * 0.5f;
         float decelRate = 0.382f * approachRate;
-        float landingSpeed = 0.15f * sailFactor + 6f * sailOffset;
+        float landingSpeed = 0.15f * sailFactor + 6f * approachFactor;
         float decelDistance = (shipSailSpeed - landingSpeed) / decelRate;
         int decelFrames = (int)((System.Math.Log((double)(decelRate * decelDistance / landingSpeed + 1f)) - System.Math.Log((double)(decelRate * 6f * approachRate / landingSpeed + 1f))) / (double)decelRate * 60.0 + 1.0);
         bool warping = ship.warperCnt > 0;
@@ -475,7 +475,7 @@ internal static class StationEtaPatches
                 // Since 2.6178 / approachRate is about 1 / decelRate, this is the braking distance
                 // from the current speed; once within it, only a logarithmic brake over the
                 // remaining distance is counted.
-                float brakeThreshold = (float)(ship.uSpeed - 0.15 * sailFactor - 6f * sailOffset) * 2.6178f / approachRate;
+                float brakeThreshold = (float)(ship.uSpeed - 0.15 * sailFactor - 6f * approachFactor) * 2.6178f / approachRate;
                 if (remaining > brakeThreshold)
                 {
                     decelDistance = (shipSailSpeed - landingSpeed) / decelRate;

@@ -71,8 +71,8 @@ internal static class VesselTickOrigin
         ship.uAngularVel.y = 0f;
         ship.uAngularVel.z = 0f;
         ship.uAngularSpeed = 0f;
-        ship.pPosTemp = new VectorLF3(0f, 0f, 0f);
-        ship.pRotTemp = new Quaternion(0f, 0f, 0f, 1f);
+        ship.pPosTemp = VectorLF3.zero;
+        ship.pRotTemp = Quaternion.identity;
         renderer.anim.z = 0f;
         return false;
     }
@@ -86,12 +86,12 @@ internal static class VesselTickOrigin
         station.AddItem(ship.itemId, ship.itemCount, ship.inc);
         var traffic = gameData.statistics.traffic;
         traffic.RegisterPlanetInputStat(station.planetId, ship.itemId, ship.itemCount);
-        var num15 = ship.planetB / 100;
-        var star = station.planetId / 100;
+        var peerStar = ship.planetB / 100;
+        var homeStar = station.planetId / 100;
         // A cargo from another star counts as star input at the home star; one from the same star
         // counts as internal traffic.
-        if (num15 != star) traffic.RegisterStarInputStat(star, ship.itemId, ship.itemCount);
-        else traffic.RegisterStarInternalStat(star, ship.itemId, ship.itemCount);
+        if (peerStar != homeStar) traffic.RegisterStarInputStat(homeStar, ship.itemId, ship.itemCount);
+        else traffic.RegisterStarInternalStat(homeStar, ship.itemId, ship.itemCount);
         factory.NotifyShipDelivery(ship.planetB, context.GStationPool[ship.otherGId], ship.planetA, station, ship.itemId, ship.itemCount);
         // Only an order with an item holds a home reservation; it is lifted if the slot still
         // holds that item, and this half of the order is cleared.
@@ -128,45 +128,45 @@ internal static class VesselTickOrigin
     {
         var station = context.Station;
         var shipIndex = ship.shipIndex;
-        var num = 0f;
+        var progress = 0f;
         if (ship.direction > 0)
         {
             ship.t += context.PadLegRate;
-            num = ship.t;
+            progress = ship.t;
             if (ship.t > 1f)
             {
                 ship.t = 1f;
-                num = 1f;
+                progress = 1f;
                 ship.stage = 0;
             }
 
-            renderer.anim.z = num;
-            num = (3f - num - num) * num * num;
-            // Rises along the disk slot's direction up to 25 units at num = 1.
-            ship.uPos = context.Reference.uPos + Maths.QRotateLF(context.Reference.uRot, station.shipDiskPos[shipIndex] + (station.shipDiskPos[shipIndex].normalized * (25f * num)));
+            renderer.anim.z = progress;
+            progress = (3f - progress - progress) * progress * progress;
+            // Rises along the disk slot's direction up to 25 units at progress = 1.
+            ship.uPos = context.Reference.uPos + Maths.QRotateLF(context.Reference.uRot, station.shipDiskPos[shipIndex] + (station.shipDiskPos[shipIndex].normalized * (25f * progress)));
             ship.uRot = context.Reference.uRot * station.shipDiskRot[shipIndex];
         }
         else
         {
             ship.t -= context.PadLegRate * 0.6666667f;
-            num = ship.t;
+            progress = ship.t;
             if (ship.t < 0f)
             {
                 // Landing complete: stage −2 with t = 1 gives the dwell its countdown.
                 ship.t = 1f;
-                num = 0f;
+                progress = 0f;
                 ship.stage = -2;
             }
 
-            renderer.anim.z = num;
-            num = (3f - num - num) * num * num;
-            var b = context.Reference.uPos + Maths.QRotateLF(context.Reference.uRot, station.shipDiskPos[shipIndex]);
-            var a = context.Reference.uPos + Maths.QRotateLF(context.Reference.uRot, ship.pPosTemp);
-            // Glides from the approach pose pPosTemp at num = 1 to the disk slot at num = 0. The
-            // slerp factor 2·num − 1 is clamped, so the vessel holds the disk attitude once num
-            // falls to 0.5 or below.
-            ship.uPos = (b * (1.0 - num)) + (a * num);
-            ship.uRot = context.Reference.uRot * Quaternion.Slerp(station.shipDiskRot[shipIndex], ship.pRotTemp, (num * 2f) - 1f);
+            renderer.anim.z = progress;
+            progress = (3f - progress - progress) * progress * progress;
+            var diskSlot = context.Reference.uPos + Maths.QRotateLF(context.Reference.uRot, station.shipDiskPos[shipIndex]);
+            var approach = context.Reference.uPos + Maths.QRotateLF(context.Reference.uRot, ship.pPosTemp);
+            // Glides from the approach pose pPosTemp at progress = 1 to the disk slot at
+            // progress = 0. The slerp factor 2·progress − 1 is clamped, so the vessel holds the
+            // disk attitude once progress falls to 0.5 or below.
+            ship.uPos = (diskSlot * (1.0 - progress)) + (approach * progress);
+            ship.uRot = context.Reference.uRot * Quaternion.Slerp(station.shipDiskRot[shipIndex], ship.pRotTemp, (progress * 2f) - 1f);
         }
         ship.uVel.x = 0f;
         ship.uVel.y = 0f;

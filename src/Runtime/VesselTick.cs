@@ -67,8 +67,8 @@ internal static class VesselTick
             ConsumeRegister = consumeRegister,
             Reference = astroPoses[station.planetId],
             Profile = profile,
-            PadLegRate = VesselProfile.PadLegRate(profile.Num14, TweakRuntime.ShipPadLegSeconds),
-            FarPadLegRate = VesselProfile.PadLegRate(profile.Num14, TweakRuntime.ShipFarPadLegSeconds),
+            PadLegRate = VesselProfile.PadLegRate(profile.PadRate, TweakRuntime.ShipPadLegSeconds),
+            FarPadLegRate = VesselProfile.PadLegRate(profile.PadRate, TweakRuntime.ShipFarPadLegSeconds),
         };
 
         // Dispatch needs an idle vessel, at least the take-off energy and a remote pair; the full
@@ -81,12 +81,12 @@ internal static class VesselTick
         {
             ref var ship = ref station.workShipDatas[j];
             ref var renderer = ref station.shipRenderers[ship.shipIndex];
-            context.Num15 = TripDistance(astroPoses, station.planetId, ship.planetB);
-            context.Flag = context.Num15 > station.warpEnableDist;
+            context.TripDistance = TripDistance(astroPoses, station.planetId, ship.planetB);
+            context.MayWarp = context.TripDistance > station.warpEnableDist;
             // The docking scratch starts from the vessel's own rotation, so an arrival without an
             // eased-in rotation keeps the attitude it has.
-            context.Urot = ship.uRot;
-            context.Flag2 = false;
+            context.ArrivalRotation = ship.uRot;
+            context.ArrivalRotationSet = false;
             bool removed;
             if (ship.stage < 0) removed = VesselTickOrigin.Run(ref ship, ref renderer, j, ref relativePos, ref relativeRot, ref context);
             else if (ship.stage == 0) removed = VesselTickTransit.Run(ref ship, ref renderer, j, ref relativePos, ref relativeRot, ref context);

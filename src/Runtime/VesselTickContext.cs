@@ -1,8 +1,9 @@
 /*
  * What the vessel stage files (VesselTickOrigin, VesselTickTransit, VesselTickFarEnd) read and
  * write during one remote tick of a station. VesselTick.Run fills the station-wide part once per
- * tick, then the per-vessel part (Flag, Num15, Urot, Flag2) before it steps each vessel, and hands
- * the context on by ref so the stages' writes reach the next stage.
+ * tick, then the per-vessel part (MayWarp, TripDistance, ArrivalRotation, ArrivalRotationSet)
+ * before it steps each vessel, and hands the context on by ref so the stages' writes reach the
+ * next stage.
  */
 using UnityEngine;
 
@@ -33,12 +34,12 @@ namespace DSP_Speed_and_Consumption_Tweaks.Runtime
         public float FarPadLegRate;
 
         /// <summary>The vessel in hand may warp on this trip: the trip is longer than the home station's warpEnableDist.</summary>
-        public bool Flag;
+        public bool MayWarp;
         /// <summary>The vessel in hand's trip distance, between the two planets.</summary>
-        public double Num15;
+        public double TripDistance;
         /// <summary>Docking scratch: the rotation eased in before arrival, which arrival commits.</summary>
-        public Quaternion Urot;
-        /// <summary>Docking scratch: Urot holds an eased-in rotation.</summary>
-        public bool Flag2;
+        public Quaternion ArrivalRotation;
+        /// <summary>Docking scratch: ArrivalRotation holds an eased-in rotation.</summary>
+        public bool ArrivalRotationSet;
     }
 }

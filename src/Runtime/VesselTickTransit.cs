@@ -5,14 +5,10 @@
  * then ramps warp, picks a tick stride for distant ships, caps speed with
  * ProximityLimitForSystems, steers around the nearest body of the two star systems, and finally
  * moves the ship. Run reads the station, profile and astro poses from the shared VesselTickContext
- * and writes Urot and Flag2 back to it, so the rotation eased in before arrival is what the
- * arrival frame commits. Run always returns false.
+ * and writes ArrivalRotation and ArrivalRotationSet back to it, so the rotation eased in before
+ * arrival is what the arrival frame commits. Run always returns false.
  */
-using BepInEx.Logging;
-using DSP_Speed_and_Consumption_Tweaks.Patches;
-using HarmonyLib;
 using System;
-using System.Runtime.CompilerServices;
 using UnityEngine;
 
 
@@ -28,11 +24,11 @@ namespace DSP_Speed_and_Consumption_Tweaks.Runtime {
             StationComponent station = context.Station;
             VesselProfile profile = context.Profile;
             AstroData[] astroPoses = context.AstroPoses;
-            ref AstroData arrival = ref context.Reference;
-            // onlinePlanet is planetB. With direction > 0 the aim point is the other station's
+            ref AstroData homePlanet = ref context.Reference;
+            // farPlanet is planetB. With direction > 0 the aim point is the other station's
             // dock on planetB; otherwise it is this ship's own disk slot, placed with the pose of
             // context.Reference.
-            ref AstroData onlinePlanet = ref astroPoses[ship.planetB];
+            ref AstroData farPlanet = ref astroPoses[ship.planetB];
 
             VectorLF3 targetPos;
             if (ship.direction > 0) {
@@ -45,7 +41,7 @@ namespace DSP_Speed_and_Consumption_Tweaks.Runtime {
                 shipDockPos.x *= dockScale;
                 shipDockPos.y *= dockScale;
                 shipDockPos.z *= dockScale;
-                StationComponent.lpos2upos_out(ref onlinePlanet.uPos, ref onlinePlanet.uRot, ref shipDockPos, out targetPos);
+                StationComponent.lpos2upos_out(ref farPlanet.uPos, ref farPlanet.uRot, ref shipDockPos, out targetPos);
             } else {
                 Vector3 shipDiskPos = station.shipDiskPos[ship.shipIndex];
                 float diskScale = (float)Math.Sqrt(shipDiskPos.x * shipDiskPos.x + shipDiskPos.y * shipDiskPos.y + shipDiskPos.z * shipDiskPos.z);
@@ -54,7 +50,7 @@ namespace DSP_Speed_and_Consumption_Tweaks.Runtime {
                 shipDiskPos.x *= diskScale;
                 shipDiskPos.y *= diskScale;
                 shipDiskPos.z *= diskScale;
-                StationComponent.lpos2upos_out(ref arrival.uPos, ref arrival.uRot, ref shipDiskPos, out targetPos);
+                StationComponent.lpos2upos_out(ref homePlanet.uPos, ref homePlanet.uRot, ref shipDiskPos, out targetPos);
             }
             VectorLF3 toTarget;
             toTarget.x = targetPos.x - ship.uPos.x;
@@ -67,35 +63,35 @@ namespace DSP_Speed_and_Consumption_Tweaks.Runtime {
             // toPlanet points at the opposite planet to the one holding the aim point: the
             // reference planet when direction > 0, planetB otherwise.
             if (ship.direction > 0) {
-                toPlanet.x = arrival.uPos.x - ship.uPos.x;
-                toPlanet.y = arrival.uPos.y - ship.uPos.y;
-                toPlanet.z = arrival.uPos.z - ship.uPos.z;
+                toPlanet.x = homePlanet.uPos.x - ship.uPos.x;
+                toPlanet.y = homePlanet.uPos.y - ship.uPos.y;
+                toPlanet.z = homePlanet.uPos.z - ship.uPos.z;
             } else {
-                toPlanet.x = onlinePlanet.uPos.x - ship.uPos.x;
-                toPlanet.y = onlinePlanet.uPos.y - ship.uPos.y;
-                toPlanet.z = onlinePlanet.uPos.z - ship.uPos.z;
+                toPlanet.x = farPlanet.uPos.x - ship.uPos.x;
+                toPlanet.y = farPlanet.uPos.y - ship.uPos.y;
+                toPlanet.z = farPlanet.uPos.z - ship.uPos.z;
             }
             double planetDistSqr = toPlanet.x * toPlanet.x + toPlanet.y * toPlanet.y + toPlanet.z * toPlanet.z;
-            // 2.25 is 1.5 squared, so nearPlanet means within 1.5 times arrival.uRadius of
+            // 2.25 is 1.5 squared, so nearPlanet means within 1.5 times homePlanet.uRadius of
             // whichever planet toPlanet points at.
-            bool nearPlanet = planetDistSqr <= arrival.uRadius * arrival.uRadius * 2.25;
+            bool nearPlanet = planetDistSqr <= homePlanet.uRadius * homePlanet.uRadius * 2.25;
             bool hasArrivedRemote = false;
-            // Within 6 * profile.Num10 of the aim point, t is set to 1 and stage takes the
+            // Within 6 * profile.ApproachRate of the aim point, t is set to 1 and stage takes the
             // direction value. The docked pose is committed only after the move at the end of Run.
-            if (targetDist < 6f * profile.Num10) {
+            if (targetDist < 6f * profile.ApproachRate) {
                 ship.t = 1f;
                 ship.stage = ship.direction;
                 hasArrivedRemote = true;
             }
             float warpSpeed = 0f;
-            // Warp is considered only when context.Flag is set; otherwise warpSpeed stays 0 and
+            // Warp is considered only when context.MayWarp is set; otherwise warpSpeed stays 0 and
             // the ship flies at sail speed alone.
-            if (context.Flag) {
-                double maxWarp = context.Num15 * 2.0;
+            if (context.MayWarp) {
+                double maxWarp = context.TripDistance * 2.0;
                 // The warp speed cap is the smaller of profile.ShipWarpSpeed and twice
-                // context.Num15.
-                double density = profile.ShipWarpSpeed < maxWarp ? profile.ShipWarpSpeed : maxWarp;
-                double warpMinDist = (double)station.warpEnableDist * 0.5;
+                // context.TripDistance.
+                double warpCap = profile.ShipWarpSpeed < maxWarp ? profile.ShipWarpSpeed : maxWarp;
+                double warpMinDist = station.warpEnableDist * 0.5;
                 if (ship.warpState <= 0f) {
                     ship.warpState = 0f;
                     // Warp starts only when all of these hold: the ship is over 5000 units from
@@ -111,7 +107,7 @@ namespace DSP_Speed_and_Consumption_Tweaks.Runtime {
                 else {
                     // (1001^warpState - 1) / 1000 is 0 at warpState 0 and exactly 1 at warpState
                     // 1. At 0.5 it is about (31.6 - 1) / 1000, roughly 3% of the cap.
-                    warpSpeed = (float)(density * ((Math.Pow(1001.0, ship.warpState) - 1.0) / 1000.0));
+                    warpSpeed = (float)(warpCap * ((Math.Pow(1001.0, ship.warpState) - 1.0) / 1000.0));
                     // Braking distance grows with current warp speed, plus a fixed 5000 and a
                     // quarter of sail speed. Inside it warpState falls by 1/15 per frame, four
                     // times faster than it rises outside (1/60 per frame).
@@ -135,7 +131,7 @@ namespace DSP_Speed_and_Consumption_Tweaks.Runtime {
                         ship.warpState = 1f;
                     }
                     if (ship.warpState > 0f) {
-                        warpSpeed = (float)(density * ((Math.Pow(1001.0, ship.warpState) - 1.0) / 1000.0));
+                        warpSpeed = (float)(warpCap * ((Math.Pow(1001.0, ship.warpState) - 1.0) / 1000.0));
                         // At this speed one frame covers warpSpeed/60. If that would pass
                         // remainDist, the speed is cut to cover remainDist in one frame plus 1%:
                         // remainDist 1000 gives at most 1000 * 60 * 1.01 = 60600.
@@ -186,24 +182,24 @@ namespace DSP_Speed_and_Consumption_Tweaks.Runtime {
                 }
                 else {
                     // Outside warp the wanted speed rises with current speed times remaining time,
-                    // with a floor from Num9 and Num8, and is then capped by sail speed and
-                    // speedLimit.
-                    float targetSpeed = (float)(ship.uSpeed * timeToTarget * profile.Num10) + 6f * profile.Num9 + 0.15f * profile.Num8;
+                    // with a floor from ApproachFactor and SailFactor, and is then capped by sail
+                    // speed and speedLimit.
+                    float targetSpeed = (float)(ship.uSpeed * timeToTarget * profile.ApproachRate) + 6f * profile.ApproachFactor + 0.15f * profile.SailFactor;
                     if (targetSpeed > context.ShipSailSpeed) {
                         targetSpeed = context.ShipSailSpeed;
                     }
                     if (targetSpeed > speedLimit) {
                         targetSpeed = speedLimit;
                     }
-                    // Each frame the ship speeds up by a step from Num11 (near the planet) or
-                    // Num12 (elsewhere), or slows by Num13. Within those bands it snaps to the
-                    // target speed instead of overshooting.
-                    float accelStep = 0.016666668f * (nearPlanet ? profile.Num11 : profile.Num12);
+                    // Each frame the ship speeds up by a step from TakeoffAccel (near the planet)
+                    // or CruiseAccel (elsewhere), or slows by BrakeStep. Within those bands it
+                    // snaps to the target speed instead of overshooting.
+                    float accelStep = 0.016666668f * (nearPlanet ? profile.TakeoffAccel : profile.CruiseAccel);
                     if (ship.uSpeed < targetSpeed - accelStep) {
                         ship.uSpeed += accelStep;
                     }
-                    else if (ship.uSpeed > targetSpeed + profile.Num13) {
-                        ship.uSpeed -= profile.Num13;
+                    else if (ship.uSpeed > targetSpeed + profile.BrakeStep) {
+                        ship.uSpeed -= profile.BrakeStep;
                     }
                     else {
                         ship.uSpeed = targetSpeed;
@@ -243,8 +239,8 @@ namespace DSP_Speed_and_Consumption_Tweaks.Runtime {
                             // Floored at 0, it later serves as the look-ahead for the predicted
                             // position.
                             double closingSpeed = -(ship.uVel.x * toBody.x + ship.uVel.y * toBody.y + ship.uVel.z * toBody.z);
-                            if (closingSpeed > 0.0 || bodyDistSqr < (double)(uRadius * uRadius * 7f)) {
-                                if (bodyDistSqr < nearestDistSqr && bodyDistSqr < (double)(avoidRadius * avoidRadius)) {
+                            if (closingSpeed > 0.0 || bodyDistSqr < uRadius * uRadius * 7f) {
+                                if (bodyDistSqr < nearestDistSqr && bodyDistSqr < avoidRadius * avoidRadius) {
                                     closing = ((closingSpeed < 0.0) ? 0.0 : closingSpeed);
                                     nearestBody = i;
                                     nearestDistSqr = bodyDistSqr;
@@ -256,20 +252,20 @@ namespace DSP_Speed_and_Consumption_Tweaks.Runtime {
                     // within one system checks each body once.
                     if (systemB != systemA) {
                         for (int j = systemB; j < systemB + 10; j++) {
-                            float uRadius2 = astroPoses[j].uRadius;
-                            if (!(uRadius2 < 1f)) {
-                                ref readonly VectorLF3 uPos2 = ref astroPoses[j].uPos;
-                                float avoidRadius2 = uRadius2 + avoidMargin;
-                                toBody.x = ship.uPos.x - uPos2.x;
-                                toBody.y = ship.uPos.y - uPos2.y;
-                                toBody.z = ship.uPos.z - uPos2.z;
-                                double bodyDistSqr2 = toBody.x * toBody.x + toBody.y * toBody.y + toBody.z * toBody.z;
-                                double closingSpeed2 = -(ship.uVel.x * toBody.x + ship.uVel.y * toBody.y + ship.uVel.z * toBody.z);
-                                if (closingSpeed2 > 0.0 || bodyDistSqr2 < (double)(uRadius2 * uRadius2 * 7f)) {
-                                    if (bodyDistSqr2 < nearestDistSqr && bodyDistSqr2 < (double)(avoidRadius2 * avoidRadius2)) {
-                                        closing = ((closingSpeed2 < 0.0) ? 0.0 : closingSpeed2);
+                            float uRadius = astroPoses[j].uRadius;
+                            if (!(uRadius < 1f)) {
+                                ref readonly VectorLF3 uPos = ref astroPoses[j].uPos;
+                                float avoidRadius = uRadius + avoidMargin;
+                                toBody.x = ship.uPos.x - uPos.x;
+                                toBody.y = ship.uPos.y - uPos.y;
+                                toBody.z = ship.uPos.z - uPos.z;
+                                double bodyDistSqr = toBody.x * toBody.x + toBody.y * toBody.y + toBody.z * toBody.z;
+                                double closingSpeed = -(ship.uVel.x * toBody.x + ship.uVel.y * toBody.y + ship.uVel.z * toBody.z);
+                                if (closingSpeed > 0.0 || bodyDistSqr < uRadius * uRadius * 7f) {
+                                    if (bodyDistSqr < nearestDistSqr && bodyDistSqr < avoidRadius * avoidRadius) {
+                                        closing = ((closingSpeed < 0.0) ? 0.0 : closingSpeed);
                                         nearestBody = j;
-                                        nearestDistSqr = bodyDistSqr2;
+                                        nearestDistSqr = bodyDistSqr;
                                     }
                                 }
                             }
@@ -314,7 +310,7 @@ namespace DSP_Speed_and_Consumption_Tweaks.Runtime {
                     // pushStrength rises with speed and falls with distance from a point 0.82
                     // radii out, clamped to 0..1.5. The floor of 1 on surfaceDist keeps the
                     // division finite.
-                    double pushStrength = (travelSpeed - 6f) / (surfaceDist * profile.Num10) * 0.6 - 0.01;
+                    double pushStrength = (travelSpeed - 6f) / (surfaceDist * profile.ApproachRate) * 0.6 - 0.01;
                     if (pushStrength > 1.5) {
                         pushStrength = 1.5;
                     }
@@ -333,7 +329,7 @@ namespace DSP_Speed_and_Consumption_Tweaks.Runtime {
                             shellFactor = 0.0;
                         }
                         shellFactor = 1.0 - shellFactor * shellFactor;
-                        pushAway = (Vector3)(predictedOffset.normalized * (pushStrength * pushStrength * shellFactor * 2.0 * (double)(1f - ship.warpState)));
+                        pushAway = (Vector3)(predictedOffset.normalized * (pushStrength * pushStrength * shellFactor * 2.0 * (1f - ship.warpState)));
                     }
                     VectorLF3 bodyOffset;
                     bodyOffset.x = ship.uPos.x - body.uPos.x;
@@ -394,17 +390,17 @@ namespace DSP_Speed_and_Consumption_Tweaks.Runtime {
                 }
                 // The wanted heading is the unit direction to the aim point plus pushAway, left
                 // unnormalised.
-                Vector3 right;
-                right.x = pushAway.x;
-                right.y = pushAway.y;
-                right.z = pushAway.z;
+                Vector3 heading;
+                heading.x = pushAway.x;
+                heading.y = pushAway.y;
+                heading.z = pushAway.z;
                 if (targetDist > 0.0) {
-                    right.x += (float)(toTarget.x / targetDist);
-                    right.y += (float)(toTarget.y / targetDist);
-                    right.z += (float)(toTarget.z / targetDist);
+                    heading.x += (float)(toTarget.x / targetDist);
+                    heading.y += (float)(toTarget.y / targetDist);
+                    heading.z += (float)(toTarget.z / targetDist);
                 }
-                StationComponent.Vector3Cross_ref(ref ship.uVel, ref right, out var turnAxis);
-                float forwardDot = ship.uVel.x * right.x + ship.uVel.y * right.y + ship.uVel.z * right.z;
+                StationComponent.Vector3Cross_ref(ref ship.uVel, ref heading, out var turnAxis);
+                float forwardDot = ship.uVel.x * heading.x + ship.uVel.y * heading.y + ship.uVel.z * heading.z;
                 StationComponent.Vector3Cross_ref(ref shipUp, ref up, out var rollAxis);
                 float dot = shipUp.x * up.x + shipUp.y * up.y + shipUp.z * up.z;
                 // Axes are normalised only when the wanted direction is more than 90 degrees off
@@ -436,9 +432,9 @@ namespace DSP_Speed_and_Consumption_Tweaks.Runtime {
                 angularDelta.y = turnAxis.y - ship.uAngularVel.y;
                 angularDelta.z = turnAxis.z - ship.uAngularVel.z;
                 // Angular velocity jumps straight to the target when the squared difference is
-                // under 0.1; otherwise it moves a Num10-scaled 5% of the way, capped at the full
-                // difference.
-                float blend = angularDelta.x * angularDelta.x + angularDelta.y * angularDelta.y + angularDelta.z * angularDelta.z < 0.1f ? 1f : (0.05f * profile.Num10);
+                // under 0.1; otherwise it moves an ApproachRate-scaled 5% of the way, capped at the
+                // full difference.
+                float blend = angularDelta.x * angularDelta.x + angularDelta.y * angularDelta.y + angularDelta.z * angularDelta.z < 0.1f ? 1f : (0.05f * profile.ApproachRate);
                 if (blend > 1f) {
                     blend = 1f;
                 }
@@ -455,32 +451,32 @@ namespace DSP_Speed_and_Consumption_Tweaks.Runtime {
                     Quaternion spin = new Quaternion(ship.uAngularVel.x * sinScale, ship.uAngularVel.y * sinScale, ship.uAngularVel.z * sinScale, w);
                     ship.uRot = spin * ship.uRot;
                 }
-                // In warp, orientation is pulled toward facing `right` with `up` by warpState
+                // In warp, orientation is pulled toward facing `heading` with `up` by warpState
                 // cubed, and angular velocity is damped by the same share. At warpState 1 the ship
                 // faces the heading exactly and stops spinning.
                 if (ship.warpState > 0f) {
                     float warpBlend = ship.warpState * ship.warpState * ship.warpState;
-                    ship.uRot = Quaternion.Slerp(ship.uRot, Quaternion.LookRotation(right, up), warpBlend);
+                    ship.uRot = Quaternion.Slerp(ship.uRot, Quaternion.LookRotation(heading, up), warpBlend);
                     ship.uAngularVel *= 1f - warpBlend;
                 }
                 // Within 100 units the docking rotation is eased in: t runs 0..1 as distance
                 // shrinks, is smoothstepped, then squared. Example: 50 units gives 0.5, smoothstep
-                // 0.5, squared 0.25. The blend is kept in context.Urot.
+                // 0.5, squared 0.25. The blend is kept in context.ArrivalRotation.
                 if (targetDist < 100.0) {
                     float t = 1f - (float)targetDist / 100f;
                     t = (3f - t - t) * t * t;
                     t *= t;
                     if (ship.direction > 0) {
-                        context.Urot = Quaternion.Slerp(ship.uRot, onlinePlanet.uRot * (context.GStationPool[ship.otherGId].shipDockRot * new Quaternion(0.70710677f, 0f, 0f, -0.70710677f)), t);
+                        context.ArrivalRotation = Quaternion.Slerp(ship.uRot, farPlanet.uRot * (context.GStationPool[ship.otherGId].shipDockRot * VesselTickFarEnd.DockFlip), t);
                     }
                     else {
                         // Returning ships face along their velocity with its radial part removed,
                         // with up pointing away from the planet centre.
-                        Vector3 normalized = (ship.uPos - arrival.uPos).normalized;
-                        Vector3 normalized2 = (ship.uVel - Vector3.Dot(ship.uVel, normalized) * normalized).normalized;
-                        context.Urot = Quaternion.Slerp(ship.uRot, Quaternion.LookRotation(normalized2, normalized), t);
+                        Vector3 outward = (ship.uPos - homePlanet.uPos).normalized;
+                        Vector3 tangent = (ship.uVel - Vector3.Dot(ship.uVel, outward) * outward).normalized;
+                        context.ArrivalRotation = Quaternion.Slerp(ship.uRot, Quaternion.LookRotation(tangent, outward), t);
                     }
-                    context.Flag2 = true;
+                    context.ArrivalRotationSet = true;
                 }
             }
 
@@ -491,21 +487,21 @@ namespace DSP_Speed_and_Consumption_Tweaks.Runtime {
             ship.uPos.y = ship.uPos.y + ship.uVel.y * step + offset.y;
             ship.uPos.z = ship.uPos.z + ship.uVel.z * step + offset.z;
 
-            // On arrival, context.Urot becomes the ship rotation, and the pose is stored relative
-            // to planetB (outbound) or the reference planet (returning). context.Urot is then
-            // reset to identity and Flag2 cleared.
+            // On arrival, context.ArrivalRotation becomes the ship rotation, and the pose is stored
+            // relative to planetB (outbound) or the reference planet (returning).
+            // context.ArrivalRotation is then reset to identity and ArrivalRotationSet cleared.
             if (hasArrivedRemote) {
-                ship.uRot = context.Urot;
+                ship.uRot = context.ArrivalRotation;
                 if (ship.direction > 0) {
-                    ship.pPosTemp = Maths.QInvRotateLF(onlinePlanet.uRot, ship.uPos - onlinePlanet.uPos);
-                    ship.pRotTemp = Quaternion.Inverse(onlinePlanet.uRot) * ship.uRot;
+                    ship.pPosTemp = Maths.QInvRotateLF(farPlanet.uRot, ship.uPos - farPlanet.uPos);
+                    ship.pRotTemp = Quaternion.Inverse(farPlanet.uRot) * ship.uRot;
                 }
                 else {
-                    ship.pPosTemp = Maths.QInvRotateLF(arrival.uRot, ship.uPos - arrival.uPos);
-                    ship.pRotTemp = Quaternion.Inverse(arrival.uRot) * ship.uRot;
+                    ship.pPosTemp = Maths.QInvRotateLF(homePlanet.uRot, ship.uPos - homePlanet.uPos);
+                    ship.pRotTemp = Quaternion.Inverse(homePlanet.uRot) * ship.uRot;
                 }
-                context.Urot = new Quaternion(0f, 0f, 0f, 1f);
-                context.Flag2 = false;
+                context.ArrivalRotation = Quaternion.identity;
+                context.ArrivalRotationSet = false;
             }
             // anim.z decays by 0.005 per frame down to 1, and anim.w mirrors warpState.
             if (renderer.anim.z > 1f) {
@@ -530,9 +526,9 @@ namespace DSP_Speed_and_Consumption_Tweaks.Runtime {
             if (body.uRadius < 1f) {
                 return cruiseSpeed;
             }
-            bool hasSecondaryAtmosphere = bodyIndex % 100 == 0;
-            float surfaceMargin = hasSecondaryAtmosphere ? 1000f : 200f;
-            float nearLimit = hasSecondaryAtmosphere ? 10000f : 400f;
+            bool isStar = bodyIndex % 100 == 0;
+            float surfaceMargin = isStar ? 1000f : 200f;
+            float nearLimit = isStar ? 10000f : 400f;
             double dx = shipPos.x - body.uPos.x;
             double dy = shipPos.y - body.uPos.y;
             double dz = shipPos.z - body.uPos.z;
