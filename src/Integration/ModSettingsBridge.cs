@@ -144,14 +144,14 @@ namespace DSP_Speed_and_Consumption_Tweaks.Integration
                 int tabCount = 0;
                 for (int i = 0; i < tabs.Count; i++)
                 {
-                    TabBucket rawTab = tabs[i];
-                    int curated = CuratedIndex(rawTab.Title);
+                    TabBucket tabBucket = tabs[i];
+                    int curated = CuratedIndex(tabBucket.Title);
                     // Example: the curated Cruise tab gets order 1, and an unlisted tab whose
                     // lowest ControlOrder is 7 gets 1007.
-                    int order = curated >= 0 ? curated : UnknownTabOrderBase + TabMinOrder(rawTab);
+                    int order = curated >= 0 ? curated : UnknownTabOrderBase + TabMinOrder(tabBucket);
                     object handle = registerTab.Invoke(null, new object[]
                     {
-                        "com.solvetor.DSP_Speed_and_Consumption_Tweaks", rawTab.Title, order
+                        ManifesteInfos.GUID, tabBucket.Title, order
                     });
                     // A null tab handle skips the tab and all its groups, and the tab is not
                     // counted.
@@ -161,9 +161,9 @@ namespace DSP_Speed_and_Consumption_Tweaks.Integration
                     }
 
                     tabCount++;
-                    for (int g = 0; g < rawTab.Groups.Count; g++)
+                    for (int g = 0; g < tabBucket.Groups.Count; g++)
                     {
-                        GroupBucket groupBucket = rawTab.Groups[g];
+                        GroupBucket groupBucket = tabBucket.Groups[g];
                         // A group's order is its lowest ControlOrder; a null handle skips only
                         // this group.
                         object groupHandle = group.Invoke(handle, new object[] { groupBucket.Title, MinOrder(groupBucket.Items) });
@@ -426,8 +426,7 @@ namespace DSP_Speed_and_Consumption_Tweaks.Integration
             /// </summary>
             public float GetNumber()
             {
-                object value = _descriptor.Entry.BoxedValue;
-                return Convert.ToSingle(value, CultureInfo.InvariantCulture);
+                return Convert.ToSingle(_descriptor.Entry.BoxedValue, CultureInfo.InvariantCulture);
             }
 
             public void SetNumber(float value)

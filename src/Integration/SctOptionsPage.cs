@@ -83,7 +83,7 @@ namespace DSP_Speed_and_Consumption_Tweaks.Integration
                 {
                     lastLabel = label;
                     UiFactory.Label(parent, label, 0f, y, PageWidth, 0, true, UiFactory.TextColor);
-                    y += 40f + HeaderGap;
+                    y += UiFactory.HeaderHeight + HeaderGap;
                 }
 
                 if (d.Kind == SettingDescriptor.ControlKind.Slider)
@@ -95,7 +95,7 @@ namespace DSP_Speed_and_Consumption_Tweaks.Integration
                     UiFactory.ToggleRow(parent, d.DisplayLabel, 0f, y, PageWidth,
                         d.Entry.BoxedValue is bool b && b,
                         value => ApplyBoolean(d, value));
-                    y += 40f + RowGap;
+                    y += UiFactory.ToggleRowHeight + RowGap;
                 }
             }
 
@@ -108,7 +108,7 @@ namespace DSP_Speed_and_Consumption_Tweaks.Integration
                 {
                     lastSection = d.Section;
                     UiFactory.Label(parent, lastSection, 0f, y, PageWidth, 0, true, UiFactory.TextColor);
-                    y += 40f + HeaderGap;
+                    y += UiFactory.HeaderHeight + HeaderGap;
                 }
 
                 if (d.Kind == SettingDescriptor.ControlKind.Slider)
@@ -120,7 +120,7 @@ namespace DSP_Speed_and_Consumption_Tweaks.Integration
                 UiFactory.ToggleRow(parent, d.DisplayLabel, 0f, y, PageWidth,
                     d.Entry.BoxedValue is bool b && b,
                     value => ApplyBoolean(d, value));
-                y += 40f + RowGap;
+                y += UiFactory.ToggleRowHeight + RowGap;
             }
 
             return y;
@@ -136,14 +136,12 @@ namespace DSP_Speed_and_Consumption_Tweaks.Integration
             float slMax = d.EditorMax != null ? Convert.ToSingle(d.EditorMax, CultureInfo.InvariantCulture) : Math.Max(current * 2f, 1f);
             if (slMax <= slMin) slMax = slMin + 1f;
 
-            var descriptor = d;
-
             Text valueText;
             InputField input;
             Text derivedText;
             var slider = UiFactory.SliderRow(parent, d.DisplayLabel, 0f, y, PageWidth,
                 slMin, slMax, current,
-                value => ApplyNumeric(descriptor, value),
+                value => ApplyNumeric(d, value),
                 out valueText, out input, out derivedText);
 
             if (derivedText != null)
@@ -155,10 +153,9 @@ namespace DSP_Speed_and_Consumption_Tweaks.Integration
 
             if (input != null)
             {
-                var captured = input;
                 // Typed text is applied only when editing ends, through OnInputEndEdit.
-                input.onEndEdit.AddListener(text => OnInputEndEdit(descriptor, text));
-                Inputs[d] = captured;
+                input.onEndEdit.AddListener(text => OnInputEndEdit(d, text));
+                Inputs[d] = input;
             }
 
             if (slider != null)
@@ -166,7 +163,7 @@ namespace DSP_Speed_and_Consumption_Tweaks.Integration
             if (valueText != null)
                 ValueTexts[d] = valueText;
 
-            return y + 40f + RowGap;
+            return y + UiFactory.RowHeight + RowGap;
         }
 
         /// <summary>

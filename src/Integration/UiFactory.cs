@@ -668,78 +668,78 @@ namespace DSP_Speed_and_Consumption_Tweaks.Integration
                     // Stock drone: 8 m/s, 12 s docking, 20 kJ/m, an 800 kJ take-off.
                     case SettingDescriptor.DerivedValue.DroneTravelMetersPerSecond:
                     {
-                        double m = Convert.ToDouble(d.Entry.BoxedValue, CultureInfo.InvariantCulture);
+                        double factor = Convert.ToDouble(d.Entry.BoxedValue, CultureInfo.InvariantCulture);
                         // The multiplier scales 8 m/s: 1.5 gives "12.0 m/s".
-                        return (8.0 * m).ToString("0.0", CultureInfo.InvariantCulture) + " m/s";
+                        return (TweakRuntime.BaseDroneSpeed * factor).ToString("0.0", CultureInfo.InvariantCulture) + " m/s";
                     }
                     case SettingDescriptor.DerivedValue.DroneTaxiDockingSeconds:
                     {
-                        double s = Convert.ToDouble(d.Entry.BoxedValue, CultureInfo.InvariantCulture);
+                        double factor = Convert.ToDouble(d.Entry.BoxedValue, CultureInfo.InvariantCulture);
                         // The value divides the 12 s: 2 gives "6.00 s docking".
-                        return (12.0 / s).ToString("0.00", CultureInfo.InvariantCulture) + " s docking";
+                        return (12.0 / factor).ToString("0.00", CultureInfo.InvariantCulture) + " s docking";
                     }
                     case SettingDescriptor.DerivedValue.DroneEnergyPerMeterAbsolute:
                     {
-                        double j = Convert.ToDouble(d.Entry.BoxedValue, CultureInfo.InvariantCulture);
+                        double factor = Convert.ToDouble(d.Entry.BoxedValue, CultureInfo.InvariantCulture);
                         // The factor scales 20,000 J per metre: 0.5 gives "10000 / m".
-                        return (20000.0 * j).ToString("0", CultureInfo.InvariantCulture) + " / m";
+                        return (TweakRuntime.BaseDroneEnergyPerMeter * factor).ToString("0", CultureInfo.InvariantCulture) + " / m";
                     }
                     case SettingDescriptor.DerivedValue.DroneTakeOffEnergyAbsolute:
                     {
-                        double j = Convert.ToDouble(d.Entry.BoxedValue, CultureInfo.InvariantCulture);
+                        double factor = Convert.ToDouble(d.Entry.BoxedValue, CultureInfo.InvariantCulture);
                         // The factor scales 800,000 J and no unit is appended: 1 gives "800000".
-                        return (800000.0 * j).ToString("0", CultureInfo.InvariantCulture);
+                        return (TweakRuntime.BaseDroneTakeOffEnergy * factor).ToString("0", CultureInfo.InvariantCulture);
                     }
 
                     // Stock ship cruise is 400 m/s.
                     case SettingDescriptor.DerivedValue.ShipCruiseMetersPerSecond:
                     {
-                        double m = Convert.ToDouble(d.Entry.BoxedValue, CultureInfo.InvariantCulture);
+                        double factor = Convert.ToDouble(d.Entry.BoxedValue, CultureInfo.InvariantCulture);
                         // The multiplier scales 400 m/s: 2 gives "800 m/s".
-                        return (400.0 * m).ToString("0", CultureInfo.InvariantCulture) + " m/s";
+                        return (TweakRuntime.BaseShipCruiseSpeed * factor).ToString("0", CultureInfo.InvariantCulture) + " m/s";
                     }
                     // Stock warp: 400,000 m/s; one AU is 40,000 m.
                     case SettingDescriptor.DerivedValue.ShipWarpMetersPerSecond:
                     {
-                        double f = Convert.ToDouble(d.Entry.BoxedValue, CultureInfo.InvariantCulture);
+                        double factor = Convert.ToDouble(d.Entry.BoxedValue, CultureInfo.InvariantCulture);
                         // For example 0.5 gives 200,000 m/s, and 200000 / 40000 = 5, so the text
                         // is "200000 m/s (5 AU/s)". The "0.##" format drops trailing zeros.
-                        double ms = 400000.0 * f;
-                        return ms.ToString("0", CultureInfo.InvariantCulture) + " m/s (" +
-                            (ms / 40000.0).ToString("0.##", CultureInfo.InvariantCulture) + " AU/s)";
+                        double warpSpeed = TweakRuntime.BaseShipWarpSpeed * factor;
+                        return warpSpeed.ToString("0", CultureInfo.InvariantCulture) + " m/s (" +
+                            (warpSpeed / 40000.0).ToString("0.##", CultureInfo.InvariantCulture) + " AU/s)";
                     }
                     case SettingDescriptor.DerivedValue.ShipApproachMetersPerSecond:
                     {
-                        double m = Convert.ToDouble(d.Entry.BoxedValue, CultureInfo.InvariantCulture);
+                        double speed = Convert.ToDouble(d.Entry.BoxedValue, CultureInfo.InvariantCulture);
                         // The entry is already in metres per second, so it is shown without
                         // scaling.
-                        return m.ToString("0", CultureInfo.InvariantCulture) + " m/s approach";
+                        return speed.ToString("0", CultureInfo.InvariantCulture) + " m/s approach";
                     }
                     // Stock 30 J/m, 200 kJ at max speed, 100 MJ per warp, 6 MJ take-off.
                     case SettingDescriptor.DerivedValue.ShipEnergyPerMeterAbsolute:
                     {
-                        double j = Convert.ToDouble(d.Entry.BoxedValue, CultureInfo.InvariantCulture);
+                        double factor = Convert.ToDouble(d.Entry.BoxedValue, CultureInfo.InvariantCulture);
                         // The factor scales 30 J per metre: 2 gives "60 / m".
-                        return (30.0 * j).ToString("0", CultureInfo.InvariantCulture) + " / m";
+                        return (TweakRuntime.BaseShipEnergyPerMeter * factor).ToString("0", CultureInfo.InvariantCulture) + " / m";
                     }
                     case SettingDescriptor.DerivedValue.ShipEnergyMaxSpeedAbsolute:
                     {
-                        double j = Convert.ToDouble(d.Entry.BoxedValue, CultureInfo.InvariantCulture);
+                        double factor = Convert.ToDouble(d.Entry.BoxedValue, CultureInfo.InvariantCulture);
                         // The factor scales 200,000 J: 0.5 gives "100000 at max speed".
-                        return (200000.0 * j).ToString("0", CultureInfo.InvariantCulture) + " at max speed";
+                        return (TweakRuntime.BaseShipEnergyForMaxSpeed * factor).ToString("0", CultureInfo.InvariantCulture) + " at max speed";
                     }
                     case SettingDescriptor.DerivedValue.ShipEnergyWarpAbsolute:
                     {
-                        double j = Convert.ToDouble(d.Entry.BoxedValue, CultureInfo.InvariantCulture);
+                        double factor = Convert.ToDouble(d.Entry.BoxedValue, CultureInfo.InvariantCulture);
                         // The factor scales 100,000,000 J: 0.1 gives "10000000 / warp".
-                        return (100000000.0 * j).ToString("0", CultureInfo.InvariantCulture) + " / warp";
+                        return (TweakRuntime.BaseShipEnergyPerWarp * factor).ToString("0", CultureInfo.InvariantCulture) + " / warp";
                     }
                     case SettingDescriptor.DerivedValue.ShipEnergyTakeOffAbsolute:
                     {
-                        double j = Convert.ToDouble(d.Entry.BoxedValue, CultureInfo.InvariantCulture);
+                        double factor = Convert.ToDouble(d.Entry.BoxedValue, CultureInfo.InvariantCulture);
                         // The factor scales 6,000,000 J and no unit is appended: 1 gives
                         // "6000000".
-                        return (6000000.0 * j).ToString("0", CultureInfo.InvariantCulture);
+                        return (TweakRuntime.BaseShipEnergyTakeOff * factor).ToString("0", CultureInfo.InvariantCulture);
                     }
                 }
             }

@@ -304,9 +304,8 @@ namespace DSP_Speed_and_Consumption_Tweaks.Integration
             float buttonX = 0f;
             foreach (string sectionName in sectionOrder)
             {
-                string section = sectionName;
                 // Each button's callback captures its own section name.
-                UnityAction callback = delegate { SelectSection(section); };
+                UnityAction callback = delegate { SelectSection(sectionName); };
                 // The sized overload gives every button the same width, which matches the fixed
                 // step added to buttonX.
                 object button = _addButtonSized != null
@@ -431,8 +430,7 @@ namespace DSP_Speed_and_Consumption_Tweaks.Integration
                 string shown = current.ToString(FieldFormat, CultureInfo.CurrentCulture);
                 // Both callbacks are passed as null; the end-edit listener is added directly on
                 // the Unity field below.
-                object fieldResult = Call("AddInputField", 170f, y + 22f, tab, shown, 15, "sct-field-" + d.FieldName, null, null);
-                InputField field = fieldResult as InputField;
+                InputField field = Call("AddInputField", 170f, y + 22f, tab, shown, 15, "sct-field-" + d.FieldName, null, null) as InputField;
                 if (field != null)
                 {
                     // Deliberately no CharacterValidation: non-numeric input is rejected by the parse guard.
@@ -496,8 +494,7 @@ namespace DSP_Speed_and_Consumption_Tweaks.Integration
                     return;
                 }
 
-                object capturedSlider = slider;
-                Action handler = delegate { OnSliderChanged(d, capturedSlider); };
+                Action handler = delegate { OnSliderChanged(d, slider); };
                 changed.AddEventHandler(slider, handler);
             }
             catch (Exception exception)
