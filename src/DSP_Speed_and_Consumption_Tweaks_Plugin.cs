@@ -35,7 +35,7 @@ namespace DSP_Speed_and_Consumption_Tweaks
     /// plugin is present because that dependency is hard. The UX assist dependency is soft, so this
     /// plugin still loads without it but loads after it when it is installed.
     /// </summary>
-    [BepInPlugin("com.solvetor.DSP_Speed_and_Consumption_Tweaks", "DSP_Speed_and_Consumption_Tweaks", "2.5.0")]
+    [BepInPlugin(ManifesteInfos.GUID, ManifesteInfos.PluginName, ManifesteInfos.VersionString)]
     [BepInProcess("DSPGAME.exe")]
     [BepInDependency("com.solvetor.DSP_mod_settings", BepInDependency.DependencyFlags.HardDependency)]
     [BepInDependency("org.soardev.uxassist", BepInDependency.DependencyFlags.SoftDependency)]
@@ -99,7 +99,7 @@ namespace DSP_Speed_and_Consumption_Tweaks
 
             new ConfigFile(Utility.CombinePaths(Paths.ConfigPath, MetadataHelper.GetMetadata(this).GUID + ".cfg"), false, MetadataHelper.GetMetadata(this)) { SaveOnConfigSet = true };
             // Every patch group below is applied through this single Harmony instance.
-            var harmony = new Harmony("com.solvetor.DSP_Speed_and_Consumption_Tweaks");
+            var harmony = new Harmony(ManifesteInfos.GUID);
             // With saving on set turned off, binding each entry in DSP_Config.Init does not write
             // the file each time; the explicit Save that follows writes every bound entry once.
             Config.SaveOnConfigSet = false;
@@ -160,30 +160,30 @@ namespace DSP_Speed_and_Consumption_Tweaks
             VesselTrace.Init(pluginPath);
             // The embedded table is read only in debug mode; outside it the variable stays null
             // and nothing is written.
-            string exceptedInstructionsResource = DEBUG ? ReadExpectedInstructionsResource() : null;
-            String exceptedInstructionsFilePath = pluginPath + "/expectedInstructions.csv";
+            string expectedInstructionsResource = DEBUG ? ReadExpectedInstructionsResource() : null;
+            String expectedInstructionsFilePath = pluginPath + "/expectedInstructions.csv";
             // The embedded copy is written out only when no CSV is on disk yet, so an existing
             // file is never overwritten and its contents are what gets loaded below.
             if (
                 DEBUG
-                && !File.Exists(exceptedInstructionsFilePath)
-                && exceptedInstructionsResource != null
+                && !File.Exists(expectedInstructionsFilePath)
+                && expectedInstructionsResource != null
                 )
             {
                 // Creates the file with a 16 KB buffer and a sequential-scan hint; the finally
                 // block closes it even when the write throws.
-                FileStream file = File.Create(exceptedInstructionsFilePath, 1024 * 16, FileOptions.SequentialScan);
+                FileStream file = File.Create(expectedInstructionsFilePath, 1024 * 16, FileOptions.SequentialScan);
 
                 try
                 {
                     // The text is written as UTF-8 without a byte-order mark, because GetBytes
                     // emits none.
-                    byte[] buffer = Encoding.UTF8.GetBytes(exceptedInstructionsResource);
+                    byte[] buffer = Encoding.UTF8.GetBytes(expectedInstructionsResource);
                     file.Write(buffer, 0, buffer.Count());
                 }
                 catch (System.Exception e)
                 {
-                    Log.LogError("Error writing to file " + exceptedInstructionsFilePath);
+                    Log.LogError("Error writing to file " + expectedInstructionsFilePath);
                     Log.LogError(e.ToString());
                 }
                 finally
@@ -838,47 +838,47 @@ namespace DSP_Speed_and_Consumption_Tweaks
                 }
                 lineNumber++;
 
-                string delimitedString = ReadLine();
+                string line = ReadLine();
 
-                if (delimitedString != null)
+                if (line != null)
                 {
-                    List<StringBuilder> unclosedFieldsList = new List<StringBuilder>();
+                    List<StringBuilder> fields = new List<StringBuilder>();
                     StringBuilder currentField = new StringBuilder();
 
-                    bool fieldCloseState = false;
+                    bool inQuotes = false;
 
                     char lastChar = ' ';
 
-                    for (int i = 0; i < delimitedString.Length; i++)
+                    for (int i = 0; i < line.Length; i++)
                     {
 
                         // A double quote toggles the quoted state and is not copied into the
                         // field. A quote right after a copied backslash instead falls through and
                         // is kept as text.
-                        if (hasFieldsEnclosedInQuotes && delimitedString[i] == '"' && lastChar != '\\')
+                        if (hasFieldsEnclosedInQuotes && line[i] == '"' && lastChar != '\\')
                         {
-                            fieldCloseState = !fieldCloseState;
+                            inQuotes = !inQuotes;
                         }
-                        else if (!fieldCloseState && _delimiters.Contains(delimitedString[i]))
+                        else if (!inQuotes && _delimiters.Contains(line[i]))
                         {
-                            unclosedFieldsList.Add(currentField);
+                            fields.Add(currentField);
                             currentField = new StringBuilder();
                         }
                         else
                         {
-                            currentField.Append(delimitedString[i]);
+                            currentField.Append(line[i]);
                             // lastChar tracks only copied characters, since quotes and delimiters
                             // never update it.
-                            lastChar = delimitedString[i];
+                            lastChar = line[i];
                         }
 
                     }
 
                     // The field after the last delimiter is always added, so "a,b," gives three
                     // fields, the last one empty, and an empty line gives one empty field.
-                    unclosedFieldsList.Add(currentField);
+                    fields.Add(currentField);
 
-                    return unclosedFieldsList.Select(stringBuilder => stringBuilder.ToString()).ToArray();
+                    return fields.Select(stringBuilder => stringBuilder.ToString()).ToArray();
 
                 }
 

@@ -201,7 +201,7 @@ internal static class StationEtaPatches
         // decelRate times decelDistance equals sail speed minus landingSpeed, so the first
         // logarithm is ln(sail speed / landingSpeed); the second subtracts a fixed tail that
         // depends on approachRate.
-        int decelFrames = (int)((System.Math.Log((double)(decelRate * decelDistance / landingSpeed + 1f)) - System.Math.Log((double)(decelRate * 6f * approachRate / landingSpeed + 1f))) / (double)decelRate * 60.0 + 1.0);
+        int decelFrames = (int)((System.Math.Log(decelRate * decelDistance / landingSpeed + 1f) - System.Math.Log(decelRate * 6f * approachRate / landingSpeed + 1f)) / decelRate * 60.0 + 1.0);
         // Fixed frames are 60 plus the two pad legs, and each leg is rounded up by adding 1 before
         // truncation: liftRate and landingRate 0.5 add 3 and 4, for 67 in total.
         int frames = 60;
@@ -237,7 +237,7 @@ internal static class StationEtaPatches
                 // Braking distance and frames are recomputed from the lower peak, replacing the
                 // values based on sail speed.
                 decelDistance = (peakSpeed - landingSpeed) / decelRate;
-                decelFrames = (int)((System.Math.Log((double)(decelRate * decelDistance / landingSpeed + 1f)) - System.Math.Log((double)(decelRate * 6f * approachRate / landingSpeed + 1f))) / (double)decelRate * 60.0 + 1.0);
+                decelFrames = (int)((System.Math.Log(decelRate * decelDistance / landingSpeed + 1f) - System.Math.Log(decelRate * 6f * approachRate / landingSpeed + 1f)) / decelRate * 60.0 + 1.0);
                 return frames + decelFrames;
             }
             // Shortest case: the speed that can be shed over the whole distance is treated as
@@ -245,17 +245,17 @@ internal static class StationEtaPatches
             float reachSpeed = (float)(decelRate * distance + landingSpeed);
             frames += (int)(reachSpeed / takeoffAccel * 60.0 + 1.0);
             decelDistance = (reachSpeed - landingSpeed) / decelRate;
-            decelFrames = (int)((System.Math.Log((double)(decelRate * decelDistance / landingSpeed + 1f)) - System.Math.Log((double)(decelRate * 6f * approachRate / landingSpeed + 1f))) / (double)decelRate * 60.0 + 1.0);
+            decelFrames = (int)((System.Math.Log(decelRate * decelDistance / landingSpeed + 1f) - System.Math.Log(decelRate * 6f * approachRate / landingSpeed + 1f)) / decelRate * 60.0 + 1.0);
             return frames + decelFrames;
         }
         else
         {
             // Warp speed is capped at twice the distance: a 100000-unit trip with a ship warp
             // speed of 1000000 uses 200000.
-            double warpSpeed = (distance * 2.0 < shipWarpSpeed) ? (distance * 2.0) : ((double)shipWarpSpeed);
+            double warpSpeed = (distance * 2.0 < shipWarpSpeed) ? (distance * 2.0) : shipWarpSpeed;
             // With warp speed 200000 and sail speed 1000 this comes to about 37551 + 1333 = 38885
             // units.
-            double warpRampDistance = warpSpeed * 0.18775714286 + (double)shipSailSpeed * 1.33333333333;
+            double warpRampDistance = warpSpeed * 0.18775714286 + shipSailSpeed * 1.33333333333;
             frames += (int)(exitSpeed / takeoffAccel * 60.0 + 1.0);
             frames += (int)((shipSailSpeed - exitSpeed) / cruiseAccel * 60.0 + 0.5);
             // Ships fly at least 5000 units before warping; any shortfall in the acceleration run
@@ -268,28 +268,28 @@ internal static class StationEtaPatches
             accelDistance = ((accelDistance > 5000f) ? accelDistance : 5000f);
             // With room for the whole ramp, the ramp costs a flat 80 frames, and the distance
             // beyond ramp, acceleration and margin is covered at warp speed plus sail speed.
-            if (distance > warpRampDistance + (double)accelDistance + warpMargin)
+            if (distance > warpRampDistance + accelDistance + warpMargin)
             {
                 frames += 80;
-                frames += (int)((distance - warpRampDistance - (double)accelDistance - warpMargin) / (warpSpeed + (double)shipSailSpeed) * 60.0);
+                frames += (int)((distance - warpRampDistance - accelDistance - warpMargin) / (warpSpeed + shipSailSpeed) * 60.0);
             }
             else
             {
                 // The ramp is cut short, and its frames scale with rampRatio, the share of the
                 // ramp distance that is available; at rampRatio 1 the expression is 6400 / (79 +
                 // 1) = 80, the same as the full-ramp charge.
-                double rampRatio = (distance - (double)accelDistance - warpMargin) / warpRampDistance;
+                double rampRatio = (distance - accelDistance - warpMargin) / warpRampDistance;
                 frames += (int)(6400.0 / (79.0 / System.Math.Pow(rampRatio, 0.1428571492433548) + 1.0 / rampRatio));
             }
             // After warp the ship still has warpMargin to cover: at sail speed down to the braking
             // distance and then a brake, or, when braking needs more than the margin, a
             // logarithmic brake over the margin alone.
-            if (warpMargin > (double)decelDistance)
+            if (warpMargin > decelDistance)
             {
                 frames += (int)((warpMargin - decelDistance) / shipSailSpeed * 60.0);
                 return frames + decelFrames;
             }
-            return frames + (int)(((System.Math.Log(decelRate * warpMargin / landingSpeed + 1.0) - System.Math.Log((double)(decelRate * 6f * approachRate / landingSpeed + 1f))) / decelRate * 60.0) + 1.0);
+            return frames + (int)(((System.Math.Log(decelRate * warpMargin / landingSpeed + 1.0) - System.Math.Log(decelRate * 6f * approachRate / landingSpeed + 1f)) / decelRate * 60.0) + 1.0);
         }
 
     }
@@ -414,9 +414,9 @@ internal static class StationEtaPatches
         float decelRate = 0.382f * approachRate;
         float landingSpeed = 0.15f * sailFactor + 6f * approachFactor;
         float decelDistance = (shipSailSpeed - landingSpeed) / decelRate;
-        int decelFrames = (int)((System.Math.Log((double)(decelRate * decelDistance / landingSpeed + 1f)) - System.Math.Log((double)(decelRate * 6f * approachRate / landingSpeed + 1f))) / (double)decelRate * 60.0 + 1.0);
-        bool warping = ship.warperCnt > 0;
-        if (warping)
+        int decelFrames = (int)((System.Math.Log(decelRate * decelDistance / landingSpeed + 1f) - System.Math.Log(decelRate * 6f * approachRate / landingSpeed + 1f)) / decelRate * 60.0 + 1.0);
+        bool warpPlanned = ship.warperCnt > 0;
+        if (warpPlanned)
         {
             // speedUpDistance is the distance still needed to reach sail speed, clamped between 0
             // and accelDistance.
@@ -431,11 +431,11 @@ internal static class StationEtaPatches
             // the margin, half the station's warp enable distance, or the braking distance.
             if (remaining < 5000.0 + 0.25 * shipSailSpeed + speedUpDistance || remaining < station.warpEnableDist * 0.5 + speedUpDistance || remaining < decelDistance + speedUpDistance || remaining < warpMargin + speedUpDistance)
             {
-                warping = false;
+                warpPlanned = false;
             }
         }
         // Sublight estimate, used when no warp is planned and none is under way.
-        if (!(warping | ship.warpState > 0f))
+        if (!(warpPlanned | ship.warpState > 0f))
         {
             // Still in the climb zone: the same three cases as TripTime, but the climb starts from
             // ship.uSpeed instead of zero.
@@ -454,7 +454,7 @@ internal static class StationEtaPatches
                     float peakSpeed = Mathf.Sqrt(2f * cruiseAccel * ((float)remaining + landingSpeed / decelRate) + exitSpeed * exitSpeed + cruiseAccel * cruiseAccel / decelRate / decelRate) - cruiseAccel / decelRate;
                     frames += (int)((peakSpeed - exitSpeed) / cruiseAccel * 60.0 + 0.5);
                     decelDistance = (peakSpeed - landingSpeed) / decelRate;
-                    decelFrames = (int)((System.Math.Log((double)(decelRate * decelDistance / landingSpeed + 1f)) - System.Math.Log((double)(decelRate * 6f * approachRate / landingSpeed + 1f))) / (double)decelRate * 60.0 + 1.0);
+                    decelFrames = (int)((System.Math.Log(decelRate * decelDistance / landingSpeed + 1f) - System.Math.Log(decelRate * 6f * approachRate / landingSpeed + 1f)) / decelRate * 60.0 + 1.0);
                     frames += decelFrames;
                 }
                 else
@@ -466,7 +466,7 @@ internal static class StationEtaPatches
                         frames += (int)((reachSpeed - ship.uSpeed) / takeoffAccel * 60.0 + 1.0);
                     }
                     decelDistance = (reachSpeed - landingSpeed) / decelRate;
-                    decelFrames = (int)((System.Math.Log((double)(decelRate * decelDistance / landingSpeed + 1f)) - System.Math.Log((double)(decelRate * 6f * approachRate / landingSpeed + 1f))) / (double)decelRate * 60.0 + 1.0);
+                    decelFrames = (int)((System.Math.Log(decelRate * decelDistance / landingSpeed + 1f) - System.Math.Log(decelRate * 6f * approachRate / landingSpeed + 1f)) / decelRate * 60.0 + 1.0);
                     frames += decelFrames;
                 }
             }
@@ -495,7 +495,7 @@ internal static class StationEtaPatches
                         {
                             float peakSpeed = Mathf.Sqrt(2f * cruiseAccel * ((float)remaining + landingSpeed / decelRate) + ship.uSpeed * ship.uSpeed + cruiseAccel * cruiseAccel / decelRate / decelRate) - cruiseAccel / decelRate;
                             decelDistance = (peakSpeed - landingSpeed) / decelRate;
-                            decelFrames = (int)((System.Math.Log((double)(decelRate * decelDistance / landingSpeed + 1f)) - System.Math.Log((double)(decelRate * 6f * approachRate / landingSpeed + 1f))) / (double)decelRate * 60.0 + 1.0);
+                            decelFrames = (int)((System.Math.Log(decelRate * decelDistance / landingSpeed + 1f) - System.Math.Log(decelRate * 6f * approachRate / landingSpeed + 1f)) / decelRate * 60.0 + 1.0);
                             frames += (int)((peakSpeed - ship.uSpeed) / cruiseAccel * 60.0 + 0.5);
                             frames += decelFrames;
                         }
@@ -508,7 +508,7 @@ internal static class StationEtaPatches
                 }
                 else
                 {
-                    frames += (int)((System.Math.Log(decelRate * remaining / landingSpeed + 1.0) - System.Math.Log((double)(decelRate * 6f * approachRate / landingSpeed + 1f))) / decelRate * 60.0);
+                    frames += (int)((System.Math.Log(decelRate * remaining / landingSpeed + 1.0) - System.Math.Log(decelRate * 6f * approachRate / landingSpeed + 1f)) / decelRate * 60.0);
                 }
             }
         }
@@ -547,7 +547,7 @@ internal static class StationEtaPatches
             }
             else
             {
-                frames += (int)((System.Math.Log(decelRate * warpMargin / landingSpeed + 1.0) - System.Math.Log((double)(decelRate * 6f * approachRate / landingSpeed + 1f))) / decelRate * 60.0 + 1.0);
+                frames += (int)((System.Math.Log(decelRate * warpMargin / landingSpeed + 1.0) - System.Math.Log(decelRate * 6f * approachRate / landingSpeed + 1f)) / decelRate * 60.0 + 1.0);
             }
         }
         else if (ship.warpState <= 0f)
@@ -603,7 +603,7 @@ internal static class StationEtaPatches
             }
             else
             {
-                frames += (int)((System.Math.Log(decelRate * warpMargin / landingSpeed + 1.0) - System.Math.Log((double)(decelRate * 6f * approachRate / landingSpeed + 1f))) / decelRate * 60.0 + 1.0);
+                frames += (int)((System.Math.Log(decelRate * warpMargin / landingSpeed + 1.0) - System.Math.Log(decelRate * 6f * approachRate / landingSpeed + 1f)) / decelRate * 60.0 + 1.0);
             }
         }
         else
@@ -662,7 +662,7 @@ internal static class StationEtaPatches
             }
             else
             {
-                frames += (int)((System.Math.Log(decelRate * warpMargin / landingSpeed + 1.0) - System.Math.Log((double)(decelRate * 6f * approachRate / landingSpeed + 1f))) / decelRate * 60.0 + 1.0);
+                frames += (int)((System.Math.Log(decelRate * warpMargin / landingSpeed + 1.0) - System.Math.Log(decelRate * 6f * approachRate / landingSpeed + 1f)) / decelRate * 60.0 + 1.0);
             }
         }
         return frames;

@@ -24,14 +24,14 @@ namespace DSP_Speed_and_Consumption_Tweaks.Patches
 
             // Example: a walk multiplier of 1.5 gives 5 × 1.5 = 7.5, narrowed to float after the
             // double multiply.
-            result.mechaWalkSpeed = (float)(5d * TweakRuntime.WalkSpeedMultiplier);
-            result.mechaJumpSpeed = (float)(32d * TweakRuntime.JumpSpeedMultiplier);
+            result.mechaWalkSpeed = (float)(TweakRuntime.BaseWalkSpeed * TweakRuntime.WalkSpeedMultiplier);
+            result.mechaJumpSpeed = (float)(TweakRuntime.BaseJumpSpeed * TweakRuntime.JumpSpeedMultiplier);
 
-            result.mechaWalkPower = 15000d * TweakRuntime.WalkEnergyCostMultiplier;
-            result.mechaJumpEnergy = 25000d * TweakRuntime.JumpEnergyMultiplier;
-            result.mechaThrustPowerPerAcc = (float)(24000d * TweakRuntime.CruiseAccelerationEnergyCostMultiplier);
-            result.mechaWarpStartPowerPerSpeed = 1600d * TweakRuntime.WarpStartPowerConsumptionMultiplier;
-            result.mechaWarpKeepingPowerPerSpeed = 100d * TweakRuntime.WarpKeepingConsumptionMultiplier;
+            result.mechaWalkPower = TweakRuntime.BaseWalkPower * TweakRuntime.WalkEnergyCostMultiplier;
+            result.mechaJumpEnergy = TweakRuntime.BaseJumpEnergy * TweakRuntime.JumpEnergyMultiplier;
+            result.mechaThrustPowerPerAcc = (float)(TweakRuntime.BaseThrustPowerPerAcc * TweakRuntime.CruiseAccelerationEnergyCostMultiplier);
+            result.mechaWarpStartPowerPerSpeed = TweakRuntime.BaseWarpStartPowerPerSpeed * TweakRuntime.WarpStartPowerConsumptionMultiplier;
+            result.mechaWarpKeepingPowerPerSpeed = TweakRuntime.BaseWarpKeepingPowerPerSpeed * TweakRuntime.WarpKeepingConsumptionMultiplier;
 
             result.mechaSailSpeedMax = (float)TweakRuntime.SailSpeedBase;
             result.mechaWarpSpeedMax = (float)TweakRuntime.WarpSpeedBase;

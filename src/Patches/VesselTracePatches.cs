@@ -45,8 +45,7 @@ namespace DSP_Speed_and_Consumption_Tweaks.Patches
 
             for (int i = 0; i < count; i++)
             {
-                ShipData s = ships[i];
-                VesselTrace.Row(tick, __instance.gid, s, starmap);
+                VesselTrace.Row(tick, __instance.gid, ships[i], starmap);
             }
         }
     }

@@ -517,7 +517,7 @@ namespace DSP_Speed_and_Consumption_Tweaks.Settings
         {
             // Example: a name Section.Key with a null source logs as "[SCT] Section.Key: 1 -> 2
             // (config)". A name that already ends in ':' gets no second colon.
-            string formatted = source ?? "config";
+            string sourceLabel = source ?? "config";
             string name = d.LogName;
             string line = name.EndsWith(":", StringComparison.Ordinal)
                 ? string.Format(
@@ -526,14 +526,14 @@ namespace DSP_Speed_and_Consumption_Tweaks.Settings
                     name,
                     oldValue,
                     newValue,
-                    formatted)
+                    sourceLabel)
                 : string.Format(
                     CultureInfo.InvariantCulture,
                     "[SCT] {0}: {1} -> {2} ({3})",
                     name,
                     oldValue,
                     newValue,
-                    formatted);
+                    sourceLabel);
             // Startup clamps log at debug level, and all other changes at info.
             if (source == "startup")
             {

@@ -176,24 +176,17 @@ namespace DSP_Speed_and_Consumption_Tweaks.Settings
             d.Live = ResolveLive(d.FieldName);
 
             // Editor range (from ConfigDescription.AcceptableValues) vs real range clamp.
-            object editorMin, editorMax;
             // Editor bounds come only from an AcceptableValueRange<T>. A value list fills
             // AcceptableValues instead, and an entry with neither leaves all three null.
-            ExtractEditorRange(entry.Description.AcceptableValues, out editorMin, out editorMax);
-            d.EditorMin = editorMin;
-            d.EditorMax = editorMax;
+            ExtractEditorRange(entry.Description.AcceptableValues, out d.EditorMin, out d.EditorMax);
             d.AcceptableValues = ExtractAcceptableValues(entry.Description.AcceptableValues);
             // Must follow the editor-range step, because the real range is copied from EditorMin
             // and EditorMax.
             ApplyRealRange(d);
 
-            string groupLabel, tabLabel; int controlOrder;
             // A field missing from the UI map keeps null labels and order 0, which keeps it out of
             // Renderable.
-            ResolveUiMap(d.FieldName, out groupLabel, out tabLabel, out controlOrder);
-            d.TabGroupLabel = groupLabel;
-            d.TabLabel = tabLabel;
-            d.ControlOrder = controlOrder;
+            ResolveUiMap(d.FieldName, out d.TabGroupLabel, out d.TabLabel, out d.ControlOrder);
 
             d.DisplayLabel = BuildDisplayLabel(d.Key);
             d.Derived = ResolveDerived(d.FieldName);
