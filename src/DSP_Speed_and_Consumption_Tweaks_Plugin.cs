@@ -574,7 +574,7 @@ namespace DSP_Speed_and_Consumption_Tweaks
                 // patches were registered
                 bool remotePatched = false;
                 // Stays null when the remote patches apply; otherwise it holds the exception text
-                // that AssertRegistered receives.
+                // that RecordRegistration receives.
                 string remoteError = null;
                 try
                 {
@@ -585,9 +585,9 @@ namespace DSP_Speed_and_Consumption_Tweaks
                 {
                     remoteError = e.ToString();
                 }
-                // AssertRegistered is always called, on success as well as failure, with the
+                // RecordRegistration is always called, on success as well as failure, with the
                 // outcome and the error text if there was one.
-                VesselTakeoverGuard.AssertRegistered(remotePatched, remoteError);
+                VesselTakeoverGuard.RecordRegistration(remotePatched, remoteError);
                 // First pass of the vessel attribution probe
                 VesselAttribution.Scan("awake");
             }

@@ -138,7 +138,7 @@ namespace DSP_Speed_and_Consumption_Tweaks.Runtime
             float taxiRate = (float)TweakRuntime.DroneTaxiRate;
             // This is the t step per tick outside the transit range. At rate 1 it is about 1/60,
             // so each 1.5-long taxi phase at either end takes 90 ticks.
-            float defaultTaxi = 0.016666668f * taxiRate;
+            float taxiStep = 0.016666668f * taxiRate;
 
             // These scratch values are declared once for the whole tick and reused by every branch
             // below, including the arrival handling.
@@ -219,16 +219,16 @@ namespace DSP_Speed_and_Consumption_Tweaks.Runtime
                                     float dockX = station.droneDock.x;
                                     float dockY = station.droneDock.y;
                                     float dockZ = station.droneDock.z;
-                                    float x = demandStation.droneDock.x;
-                                    float y = demandStation.droneDock.y;
-                                    float z = demandStation.droneDock.z;
+                                    float otherDockX = demandStation.droneDock.x;
+                                    float otherDockY = demandStation.droneDock.y;
+                                    float otherDockZ = demandStation.droneDock.z;
                                     // The route is an arc on a sphere centred at the origin, at
                                     // the average dock radius; the cosine of the angle comes from
                                     // the dot product.
                                     double thisRadius = Math.Sqrt(dockX * dockX + dockY * dockY + dockZ * dockZ);
-                                    double otherRadius = Math.Sqrt(x * x + y * y + z * z);
+                                    double otherRadius = Math.Sqrt(otherDockX * otherDockX + otherDockY * otherDockY + otherDockZ * otherDockZ);
                                     double avgRadius = (thisRadius + otherRadius) * 0.5;
-                                    double cosAngle = (dockX * x + dockY * y + dockZ * z) / (thisRadius * otherRadius);
+                                    double cosAngle = (dockX * otherDockX + dockY * otherDockY + dockZ * otherDockZ) / (thisRadius * otherRadius);
                                     // Clamping keeps Math.Acos from returning NaN when float
                                     // rounding pushes the cosine just past ±1.
                                     if (cosAngle < -1.0) cosAngle = -1.0;
@@ -237,7 +237,7 @@ namespace DSP_Speed_and_Consumption_Tweaks.Runtime
                                     // tripRangeDrones is compared as a cosine: a larger cosine
                                     // means closer docks, so stations farther than the range fail;
                                     // 1E-06 lets a station at exactly the limit pass.
-                                    if (cosAngle >= (double)station.tripRangeDrones - 1E-06)
+                                    if (cosAngle >= station.tripRangeDrones - 1E-06)
                                     {
                                         lock (demandStation.storage)
                                         {
@@ -248,7 +248,7 @@ namespace DSP_Speed_and_Consumption_Tweaks.Runtime
 
                                     // The demand counts are read only inside the range check
                                     // above, which is why the range is tested again here.
-                                    if (cosAngle >= (double)station.tripRangeDrones - 1E-06 && otherLocalDemand > 0 && otherTotalDemand > 0)
+                                    if (cosAngle >= station.tripRangeDrones - 1E-06 && otherLocalDemand > 0 && otherTotalDemand > 0)
                                     {
                                         double angle = Math.Acos(cosAngle);
                                         double distance = avgRadius * angle;
@@ -281,7 +281,7 @@ namespace DSP_Speed_and_Consumption_Tweaks.Runtime
                                         // The new drone fills slot workDroneCount. It starts at t
                                         // = -1.5 and taxis up to 0 before transit begins.
                                         station.workDroneDatas[station.workDroneCount].begin = new Vector3(dockX, dockY, dockZ);
-                                        station.workDroneDatas[station.workDroneCount].end = new Vector3(x, y, z);
+                                        station.workDroneDatas[station.workDroneCount].end = new Vector3(otherDockX, otherDockY, otherDockZ);
                                         station.workDroneDatas[station.workDroneCount].endId = demandStation.id;
                                         station.workDroneDatas[station.workDroneCount].direction = 1f;
                                         station.workDroneDatas[station.workDroneCount].maxt = (float)distance;
@@ -324,8 +324,7 @@ namespace DSP_Speed_and_Consumption_Tweaks.Runtime
                                             station.storage[pair.supplyIndex].inc -= takeInc;
 
                                             // stats
-                                            var traffic = factory.gameData.statistics.traffic;
-                                            traffic.RegisterPlanetInternalStat(factory.planetId, station.storage[pair.supplyIndex].itemId, p);
+                                            factory.gameData.statistics.traffic.RegisterPlanetInternalStat(factory.planetId, station.storage[pair.supplyIndex].itemId, p);
                                         }
 
                                         // Energy is charged only for a dispatch that succeeds, and
@@ -379,19 +378,19 @@ namespace DSP_Speed_and_Consumption_Tweaks.Runtime
                                         float dockX = station.droneDock.x;
                                         float dockY = station.droneDock.y;
                                         float dockZ = station.droneDock.z;
-                                        float x = supplyStation.droneDock.x;
-                                        float y = supplyStation.droneDock.y;
-                                        float z = supplyStation.droneDock.z;
+                                        float otherDockX = supplyStation.droneDock.x;
+                                        float otherDockY = supplyStation.droneDock.y;
+                                        float otherDockZ = supplyStation.droneDock.z;
                                         double thisRadius = Math.Sqrt(dockX * dockX + dockY * dockY + dockZ * dockZ);
-                                        double otherRadius = Math.Sqrt(x * x + y * y + z * z);
+                                        double otherRadius = Math.Sqrt(otherDockX * otherDockX + otherDockY * otherDockY + otherDockZ * otherDockZ);
                                         double avgRadius = (thisRadius + otherRadius) * 0.5;
-                                        double cosAngle = (dockX * x + dockY * y + dockZ * z) / (thisRadius * otherRadius);
+                                        double cosAngle = (dockX * otherDockX + dockY * otherDockY + dockZ * otherDockZ) / (thisRadius * otherRadius);
                                         if (cosAngle < -1.0) cosAngle = -1.0;
                                         else if (cosAngle > 1.0) cosAngle = 1.0;
 
                                         // The same arc distance and range test as the supply
                                         // branch, with the supplier as the other end.
-                                        if (cosAngle >= (double)station.tripRangeDrones - 1E-06)
+                                        if (cosAngle >= station.tripRangeDrones - 1E-06)
                                         {
                                             double angle = Math.Acos(cosAngle);
                                             double distance = avgRadius * angle;
@@ -454,7 +453,7 @@ namespace DSP_Speed_and_Consumption_Tweaks.Runtime
                                                     int takeInc = SplitInc(ref n, ref m, p);
 
                                                     station.workDroneDatas[station.workDroneCount].begin = new Vector3(dockX, dockY, dockZ);
-                                                    station.workDroneDatas[station.workDroneCount].end = new Vector3(x, y, z);
+                                                    station.workDroneDatas[station.workDroneCount].end = new Vector3(otherDockX, otherDockY, otherDockZ);
                                                     station.workDroneDatas[station.workDroneCount].endId = supplyStation.id;
                                                     station.workDroneDatas[station.workDroneCount].direction = 1f;
                                                     station.workDroneDatas[station.workDroneCount].maxt = (float)distance;
@@ -486,8 +485,7 @@ namespace DSP_Speed_and_Consumption_Tweaks.Runtime
                                                         station.storage[otherPair.supplyIndex].count -= p;
                                                         station.storage[otherPair.supplyIndex].inc -= takeInc;
 
-                                                        var traffic = factory.gameData.statistics.traffic;
-                                                        traffic.RegisterPlanetInternalStat(factory.planetId, station.storage[otherPair.supplyIndex].itemId, p);
+                                                        factory.gameData.statistics.traffic.RegisterPlanetInternalStat(factory.planetId, station.storage[otherPair.supplyIndex].itemId, p);
                                                     }
 
                                                     station.energy -= energyCost;
@@ -511,7 +509,7 @@ namespace DSP_Speed_and_Consumption_Tweaks.Runtime
                                             }
 
                                             station.workDroneDatas[station.workDroneCount].begin = new Vector3(dockX, dockY, dockZ);
-                                            station.workDroneDatas[station.workDroneCount].end = new Vector3(x, y, z);
+                                            station.workDroneDatas[station.workDroneCount].end = new Vector3(otherDockX, otherDockY, otherDockZ);
                                             station.workDroneDatas[station.workDroneCount].endId = supplyStation.id;
                                             station.workDroneDatas[station.workDroneCount].direction = 1f;
                                             station.workDroneDatas[station.workDroneCount].maxt = (float)distance;
@@ -642,7 +640,7 @@ namespace DSP_Speed_and_Consumption_Tweaks.Runtime
                 {
                     // Taxi runs from -1.5 to 0 at take-off and from maxt to maxt+1.5 at the far
                     // end, and the other way on the return.
-                    workDroneDatas[i].t += defaultTaxi * workDroneDatas[i].direction;
+                    workDroneDatas[i].t += taxiStep * workDroneDatas[i].direction;
 
                     // arrival at the other station
                     if (workDroneDatas[i].t >= workDroneDatas[i].maxt + 1.5f)
@@ -773,18 +771,18 @@ namespace DSP_Speed_and_Consumption_Tweaks.Runtime
                         }
                         else
                         {
-                            // The drone asks for up to droneCarries of its item; the values of p,
-                            // q and qInc after TakeItem are what get recorded and loaded, and q
-                            // may be below what was asked for.
-                            int p = workDroneDatas[i].itemId;
-                            int q = droneCarries;
-                            int qInc = 0;
-                            endStation.TakeItem(ref p, ref q, ref qInc);
+                            // The drone asks for up to droneCarries of its item; the values of
+                            // fetchItemId, fetchCount and fetchInc after TakeItem are what get
+                            // recorded and loaded, and fetchCount may be below what was asked for.
+                            int fetchItemId = workDroneDatas[i].itemId;
+                            int fetchCount = droneCarries;
+                            int fetchInc = 0;
+                            endStation.TakeItem(ref fetchItemId, ref fetchCount, ref fetchInc);
 
-                            factory.gameData.statistics.traffic.RegisterPlanetInternalStat(factory.planetId, p, q);
+                            factory.gameData.statistics.traffic.RegisterPlanetInternalStat(factory.planetId, fetchItemId, fetchCount);
 
-                            workDroneDatas[i].itemCount = q;
-                            workDroneDatas[i].inc = qInc;
+                            workDroneDatas[i].itemCount = fetchCount;
+                            workDroneDatas[i].inc = fetchInc;
 
                             if (workDroneOrders[i].otherStationId > 0)
                             {
@@ -802,9 +800,9 @@ namespace DSP_Speed_and_Consumption_Tweaks.Runtime
                                 // fetched; e.g. booked 100 and got 60 give diff -40, so localOrder
                                 // falls by 40 and thisOrdered becomes 60.
                                 if (station.storage[workDroneOrders[i].thisIndex].itemId == workDroneOrders[i].itemId &&
-                                    workDroneOrders[i].thisOrdered != q)
+                                    workDroneOrders[i].thisOrdered != fetchCount)
                                 {
-                                    int diff = q - workDroneOrders[i].thisOrdered;
+                                    int diff = fetchCount - workDroneOrders[i].thisOrdered;
                                     station.storage[workDroneOrders[i].thisIndex].localOrder += diff;
                                     workDroneOrders[i].thisOrdered += diff;
                                 }

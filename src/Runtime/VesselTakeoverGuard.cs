@@ -1,7 +1,7 @@
 /*
  * Decides whether the vessel takeover may run, and holds the small game rules the vessel tick
  * shares with the game. Resolve checks once, by reflection, that the game's station still has the
- * remote tick and the vessel fields the takeover was written against; AssertRegistered records
+ * remote tick and the vessel fields the takeover was written against; RecordRegistration records
  * whether the remote-tick patch went in. Only when both succeeded is Ready true: until then the
  * prefixes let the game's own remote tick and trip estimates run. WarperFree, SplitInc and
  * SetPriorityLock are the game's rules for free warps, proliferator points and slot locks.
@@ -69,7 +69,7 @@ namespace DSP_Speed_and_Consumption_Tweaks.Runtime
         }
 
         /// <summary>Records whether the remote-tick patch registered, and logs the outcome with its error.</summary>
-        public static void AssertRegistered(bool registered, string error)
+        public static void RecordRegistration(bool registered, string error)
         {
             Volatile.Write(ref _registered, registered ? 1 : 0);
             if (registered)

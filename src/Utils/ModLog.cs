@@ -209,7 +209,7 @@ namespace DSP_Speed_and_Consumption_Tweaks.Utils
             if (!IsActive) return;
 
             string bufferKey = NormalizeScope(scope);
-            bool threshold;
+            bool flushNow;
             lock (Gate)
             {
                 if (!Buffers.TryGetValue(bufferKey, out var sb))
@@ -232,11 +232,11 @@ namespace DSP_Speed_and_Consumption_Tweaks.Utils
                 // format does not change with the system culture.
                 sb.Append(DateTime.Now.ToString("HH:mm:ss.fff", CultureInfo.InvariantCulture))
                   .Append(' ').Append(message).Append('\n');
-                threshold = sb.Length >= FlushThreshold;
+                flushNow = sb.Length >= FlushThreshold;
             }
 
             // Flush runs after the lock is released, and it takes Gate again for its own drain.
-            if (threshold)
+            if (flushNow)
             {
                 Flush();
             }
@@ -268,7 +268,7 @@ namespace DSP_Speed_and_Consumption_Tweaks.Utils
                         // wait for it.
                         File.AppendAllText(scopedFile,
                             "==== " + scope + " | " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) +
-                            " | 2.5.0 ====\n", Encoding.UTF8);
+                            " | " + ManifesteInfos.VersionString + " ====\n", Encoding.UTF8);
                     }
                 }
             }
